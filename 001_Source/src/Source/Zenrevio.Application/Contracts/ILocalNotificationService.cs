@@ -1,0 +1,1 @@
+namespace Zenrevio.Application.Contracts; public interface ILocalNotificationService { Task ShowAsync(string title,string message,CancellationToken cancellationToken); }

@@ -1,0 +1,2 @@
+using Zenrevio.Domain.Models;
+namespace Zenrevio.Application.Contracts; public interface ISecurityCheckService { Task<IReadOnlyList<SecurityCheck>> ScanAsync(CancellationToken cancellationToken); }

@@ -1,0 +1,1 @@
+namespace Zenrevio.Application.Contracts; public interface ISystemInformationService { Task<IReadOnlyDictionary<string,string>> GetAsync(CancellationToken cancellationToken); }

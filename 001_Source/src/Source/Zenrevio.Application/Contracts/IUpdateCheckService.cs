@@ -1,0 +1,1 @@
+namespace Zenrevio.Application.Contracts; public interface IUpdateCheckService { Task<string?> GetAvailableVersionAsync(CancellationToken cancellationToken); }

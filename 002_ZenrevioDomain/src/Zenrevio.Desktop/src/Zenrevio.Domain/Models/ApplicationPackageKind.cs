@@ -1,0 +1,8 @@
+namespace Zenrevio.Domain.Models;
+
+public enum ApplicationPackageKind
+{
+    Win32,
+    Store,
+    WinGet
+}

@@ -1,0 +1,13 @@
+namespace Zenrevio.Domain.Models;
+
+public enum HardwareSensorKind
+{
+    Temperature,
+    Load,
+    Memory,
+    Network,
+    Fan,
+    Clock,
+    Power,
+    Voltage
+}

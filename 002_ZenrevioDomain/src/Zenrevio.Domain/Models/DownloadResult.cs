@@ -1,0 +1,3 @@
+namespace Zenrevio.Domain.Models;
+
+public sealed record DownloadResult(string FilePath, bool SignatureVerified);

@@ -1,0 +1,3 @@
+namespace Zenrevio.Domain.Models;
+
+public sealed record LeftoverRemovalResult(int Removed, int Skipped);

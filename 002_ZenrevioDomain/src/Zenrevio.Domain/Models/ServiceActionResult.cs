@@ -1,0 +1,8 @@
+namespace Zenrevio.Domain.Models;
+
+public sealed record ServiceActionResult(
+    bool Accepted,
+    string StatusCode,
+    bool RequiresRestart,
+    int SucceededCount = 0,
+    int FailedCount = 0);

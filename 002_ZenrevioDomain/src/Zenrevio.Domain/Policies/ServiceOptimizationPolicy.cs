@@ -1,0 +1,8 @@
+namespace Zenrevio.Domain.Policies;
+
+public enum ServiceAdvice
+{
+    None,
+    SafeToDisable,
+    DisableIfUnused
+}

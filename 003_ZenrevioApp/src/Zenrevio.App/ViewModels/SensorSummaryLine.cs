@@ -1,0 +1,3 @@
+namespace Zenrevio.App.ViewModels;
+
+public sealed record SensorSummaryLine(string Label, string Value);

@@ -1,0 +1,8 @@
+using System.Security.Cryptography;
+
+namespace Zenrevio.Infrastructure.Windows.Services;
+
+public interface ISetupAccessTokenProvider
+{
+    Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken);
+}

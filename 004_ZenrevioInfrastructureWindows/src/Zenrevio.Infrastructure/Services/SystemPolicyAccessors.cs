@@ -1,0 +1,10 @@
+using System.Collections.Concurrent;
+
+namespace Zenrevio.Infrastructure.Windows.Services;
+
+public interface IUserDwordStore
+{
+    int? Read(string key, string name);
+    void Write(string key, string name, int value);
+    void Delete(string key, string name);
+}
