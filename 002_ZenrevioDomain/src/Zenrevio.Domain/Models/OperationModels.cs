@@ -23,4 +23,4 @@ public sealed record OperationSnapshot(
     int SucceededCount,
     int FailedCount,
     int SkippedCount,
-    SafeError? Error);
+    SafeError? Error = null);

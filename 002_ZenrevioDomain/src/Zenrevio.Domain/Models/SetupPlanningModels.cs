@@ -5,12 +5,17 @@ public enum RiskLevel
     Safe,
     Caution,
     Advanced,
-    Critical
+    Critical,
+    Low = Safe,
+    Normal = Safe,
+    Moderate = Caution,
+    High = Advanced
 }
 
 public enum SetupStepKind
 {
     Optimization,
+    RuntimeDependency,
     Application,
     VendorTool
 }
@@ -21,6 +26,7 @@ public enum SetupStepState
     Running,
     InteractionRequired,
     Completed,
+    Succeeded = Completed,
     Failed,
     Cancelled,
     Skipped

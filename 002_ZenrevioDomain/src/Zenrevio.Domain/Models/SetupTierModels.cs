@@ -11,5 +11,6 @@ public enum SetupEvidenceTier
 {
     Documented,
     Measured,
-    Experimental
+    Experimental,
+    Unknown
 }

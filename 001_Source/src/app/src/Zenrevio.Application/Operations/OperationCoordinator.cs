@@ -5,6 +5,8 @@ namespace Zenrevio.Application.Operations;
 
 public sealed partial class OperationConflictException : InvalidOperationException
 {
+    public OperationConflictException(string resourceKey) : base(resourceKey) => ResourceKey = resourceKey;
+
     public string ResourceKey { get; }
 }
 

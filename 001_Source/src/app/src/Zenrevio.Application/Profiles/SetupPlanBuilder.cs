@@ -45,11 +45,11 @@ public static class SetupPlanBuilder
                 definition.Category.Equals("gaming", StringComparison.OrdinalIgnoreCase)
                     ? SetupEvidenceTier.Documented
                     : SetupEvidenceTier.Unknown,
-                estimatedSeconds: 1,
-                prerequisiteMet: false,
-                beforeSupported: false,
-                requiresReboot: false,
-                undoAvailable: definition.CanUndo));
+                weight: 1,
+                requiresElevation: false,
+                requiresInteraction: false,
+                requiresRestart: false,
+                canRollback: definition.CanUndo));
         }
         
         foreach (var id in applicationIds.Order(StringComparer.OrdinalIgnoreCase))
@@ -62,11 +62,11 @@ public static class SetupPlanBuilder
                 package.Name,
                 RiskLevel.Low,
                 SetupEvidenceTier.Documented,
-                estimatedSeconds: 5,
-                prerequisiteMet: false,
-                beforeSupported: false,
-                requiresReboot: false,
-                undoAvailable: false));
+                weight: 5,
+                requiresElevation: false,
+                requiresInteraction: false,
+                requiresRestart: false,
+                canRollback: false));
         }
 
         return SetupPlan.Create(1, steps);
