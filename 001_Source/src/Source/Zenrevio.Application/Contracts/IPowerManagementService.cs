@@ -8,6 +8,6 @@ namespace Zenrevio.Application.Contracts; public interface IPowerManagementServi
     Task<PowerFeatureState> GetFastStartupStateAsync(CancellationToken cancellationToken);
     Task<ServiceActionResult> SetFastStartupAsync(bool enabled, CancellationToken cancellationToken);
     Task<ServiceActionResult> EnsureUltimatePerformanceAsync(CancellationToken cancellationToken);
-    Task<string> CreateBatteryReportAsync(CancellationToken cancellationToken);
-    Task<string> CreateEnergyReportAsync(CancellationToken cancellationToken);
+    Task<string?> CreateBatteryReportAsync(CancellationToken cancellationToken);
+    Task<string?> CreateEnergyReportAsync(CancellationToken cancellationToken);
 }
