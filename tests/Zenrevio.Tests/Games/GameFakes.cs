@@ -57,8 +57,8 @@ internal sealed class FakePower(params Guid[] plans) : IPowerManagementService
     public Task<PowerFeatureState> GetFastStartupStateAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
     public Task<ServiceActionResult> SetFastStartupAsync(bool enabled, CancellationToken cancellationToken) => throw new NotSupportedException();
     public Task<ServiceActionResult> EnsureUltimatePerformanceAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-    public Task<string> CreateBatteryReportAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-    public Task<string> CreateEnergyReportAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task<string?> CreateBatteryReportAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task<string?> CreateEnergyReportAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
 }
 
 internal sealed class FakeLibrary(params GameInfo[] games) : IGameLibraryService

@@ -99,7 +99,6 @@ public sealed partial class WindowsPowerManagementService : IPowerManagementServ
         return activated.Accepted ? new ServiceActionResult(true, "ultimate-performance-active", false) : activated;
     }
 
-    // The contract says string; a null path means Windows made no report (no battery, or the report failed).
     public Task<string?> CreateBatteryReportAsync(CancellationToken cancellationToken)
         => CreateReportAsync(PowerReportKind.Battery, cancellationToken);
 
