@@ -13,5 +13,7 @@ public enum SensorSeverity
     Normal,
     Warm,
     Critical,
-    Unavailable
+    Unavailable,
+    Warning = Warm,
+    Unknown = Unavailable
 }

@@ -3,6 +3,6 @@ namespace Zenrevio.Domain.Models;
 public sealed record ServiceActionResult(
     bool Accepted,
     string StatusCode,
-    bool RequiresRestart,
+    bool RequiresRestart = false,
     int SucceededCount = 0,
     int FailedCount = 0);

@@ -4,5 +4,8 @@ public enum ServiceAdvice
 {
     None,
     SafeToDisable,
-    DisableIfUnused
+    DisableIfUnused,
+    Unknown = None,
+    SafeToStop = SafeToDisable,
+    MayStopIfUnused = DisableIfUnused
 }

@@ -125,8 +125,8 @@ public sealed class SetupWizardViewModel : ObservableObject
 
         try
         {
-            var optimizationTask = optimizations.DetectAsync();
-            var applicationTask = applicationCatalog.GetCatalogAsync();
+            var optimizationTask = optimizations.DetectAsync(CancellationToken.None);
+            var applicationTask = applicationCatalog.GetCatalogAsync(CancellationToken.None);
             await Task.WhenAll(optimizationTask, applicationTask);
 
             var savedOptimizations = new HashSet<string>(state.Settings.SetupOptimizationIds, StringComparer.OrdinalIgnoreCase);
@@ -154,7 +154,7 @@ public sealed class SetupWizardViewModel : ObservableObject
             AccountStatus = IsAccountConfigured ? localization["SetupAccountHint"] : localization["SetupAccountNotConfigured"];
             if (CloudSyncEnabled && cloudProfileService is not null && IsAccountConfigured)
             {
-                var cloudProfile = await cloudProfileService.DownloadAsync();
+                var cloudProfile = await cloudProfileService.DownloadAsync(CancellationToken.None);
                 if (cloudProfile is not null) { ApplyCloudProfile(cloudProfile); AccountStatus = localization["SetupProfileRestored"]; }
             }
             StatusText = string.Format(localization["SetupReadyCounts"], OptimizationChoices.Count, ApplicationChoices.Count);
@@ -234,7 +234,7 @@ public sealed class SetupWizardViewModel : ObservableObject
             {
                 try
                 {
-                    await errorReporting.RecordLocallyAsync(new SafeError("setup-wizard.failed", "The first-run setup could not finish."));
+                    await errorReporting.RecordLocallyAsync(new SafeError("setup-wizard.failed", "The first-run setup could not finish."), CancellationToken.None);
                 }
                 catch (Exception)
                 {
@@ -252,12 +252,12 @@ public sealed class SetupWizardViewModel : ObservableObject
     public async Task SaveDraftAsync()
     {
         if (IsBusy) { return; }
-        state.Update(await onboardingService.SaveDraftAsync(state.Settings, CreateSelection(), CloudSyncEnabled));
+        state.Update(await onboardingService.SaveDraftAsync(state.Settings, CreateSelection(), CloudSyncEnabled, CancellationToken.None));
     }
 
     private async Task SkipAsync()
     {
-        var settings = await onboardingService.CompleteSetupAsync(state.Settings, new SetupSelection([], [], GamingPreset), false);
+        var settings = await onboardingService.CompleteSetupAsync(state.Settings, new SetupSelection([], [], GamingPreset), false, CancellationToken.None);
         state.Update(settings);
         Completed?.Invoke(this, EventArgs.Empty);
     }
@@ -299,12 +299,12 @@ public sealed class SetupWizardViewModel : ObservableObject
             return;
         }
 
-        var result = await accountService.SignInAsync();
+        var result = await accountService.SignInAsync(CancellationToken.None);
         AccountStatus = result.Succeeded ? string.Format(localization["SetupConnected"], result.DisplayName) : result.StatusCode == "sign-in-cancelled" ? localization["SetupSignInCancelled"] : localization["SetupSignInFailed"];
         OnPropertyChanged(nameof(IsSignedIn));
         if (!result.Succeeded || cloudProfileService is null) { return; }
         CloudSyncEnabled = true;
-        var cloudProfile = await cloudProfileService.DownloadAsync();
+        var cloudProfile = await cloudProfileService.DownloadAsync(CancellationToken.None);
         if (cloudProfile is not null)
         {
             ApplyCloudProfile(cloudProfile);

@@ -491,7 +491,9 @@ namespace Zenrevio.App
                 provider.GetRequiredService<IGameLibraryService>(),
                 provider.GetRequiredService<IPowerManagementService>(),
                 provider.GetRequiredService<GameSessionStore>(),
-                AppPaths.AutoProfileState));
+                AppPaths.AutoProfileState,
+                provider.GetRequiredService<ISettingsStore>(),
+                provider.GetRequiredService<IMemoryReliefService>()));
             services.AddSingleton<TrayIconService>();
             services.AddSingleton<SensorsPageViewModel>();
             services.AddSingleton<PerformancePageViewModel>();

@@ -30,7 +30,7 @@ public sealed class ApplicationsPageViewModel : ModulePageViewModel
     }
 
     public ApplicationsPageViewModel(LocalizationService localization, NotificationCenter notifications, IInstalledApplicationService installedApplications, IApplicationCatalogService catalog, IWinGetService winGet, IConfirmationService confirmation, IStoreApplicationService storeApplications, IApplicationControlService applicationControls, ILeftoverService? leftovers = null)
-        : base(localization, notifications, "NavApps", "AppsDescription", "ActionUninstall", supportsRestorePoint: false, supportsActionSelection: false)
+        : base(localization, notifications, "NavApps", "AppsDescription", "ActionUninstall")
     {
         this.leftovers = leftovers;
         appNotifications = notifications;
@@ -106,7 +106,7 @@ public sealed class ApplicationsPageViewModel : ModulePageViewModel
                 .Where(item => string.IsNullOrWhiteSpace(SearchQuery)
                     || item.DisplayName.Contains(SearchQuery, StringComparison.CurrentCultureIgnoreCase)
                     || item.Publisher.Contains(SearchQuery, StringComparison.CurrentCultureIgnoreCase))
-                .Select(item => new ModuleItemViewModel(item.FullName, item.DisplayName, FormatStoreDetail(item), Text(item.CanUninstall ? "StatusInstalled" : "StatusProtected"), item.CanUninstall, iconPath: item.IconPath))
+                .Select(item => new ModuleItemViewModel(item.FullName, item.DisplayName, FormatStoreDetail(item), Text(item.CanUninstall ? "StatusInstalled" : "StatusProtected"), item.CanUninstall, IconPath: item.IconPath))
                 .ToArray();
         }
 
@@ -134,10 +134,10 @@ public sealed class ApplicationsPageViewModel : ModulePageViewModel
                 FormatApplicationDetail(item),
                 Text(IsCatalogMode ? "StatusAvailable" : item.CanUninstall ? "StatusInstalled" : "StatusProtected"),
                 IsCatalogMode || item.CanUninstall,
-                canOpen: !IsCatalogMode && IsExecutablePath(item.IconPath),
-                canOpenLocation: !IsCatalogMode && (IsAbsolutePath(item.InstallLocation) || IsAbsolutePath(item.IconPath)),
-                iconPath: item.IconPath,
-                locationPath: item.InstallLocation))
+                CanOpen: !IsCatalogMode && IsExecutablePath(item.IconPath),
+                CanOpenLocation: !IsCatalogMode && (IsAbsolutePath(item.InstallLocation) || IsAbsolutePath(item.IconPath)),
+                IconPath: item.IconPath,
+                LocationPath: item.InstallLocation))
             .ToArray();
     }
 

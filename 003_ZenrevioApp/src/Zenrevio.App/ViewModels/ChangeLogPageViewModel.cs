@@ -28,7 +28,7 @@ public sealed class ChangeLogPageViewModel : ModulePageViewModel
         IWindowsServiceManagementService services,
         AppState state,
         IConfirmationService confirmation)
-        : base(localization, notifications, "NavChanges", "ChangesDescription", actionTextKey: "ActionUndo")
+        : base(localization, notifications, "NavChanges", "ChangesDescription", undoKey: "ActionUndo")
     {
         this.optimization = optimization;
         this.startup = startup;

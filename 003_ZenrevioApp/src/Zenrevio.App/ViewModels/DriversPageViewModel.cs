@@ -218,8 +218,7 @@ public sealed class DriversPageViewModel : ModulePageViewModel
                     "wu:" + update.UpdateId,
                     update.Title,
                     string.IsNullOrWhiteSpace(update.Version) ? update.HardwareId : update.Version + " · " + update.HardwareId,
-                    Text(update.RequiresLicense ? "DriverLicenseRequired" : "DriverUpdateAvailable"),
-                    isTestable: false, isFixable: false)).ToArray();
+                    Text(update.RequiresLicense ? "DriverLicenseRequired" : "DriverUpdateAvailable"))).ToArray();
         var deviceItems = drivers
             .Where(item => !showMissingDriversOnly || item.IsMissing)
             .OrderByDescending(item => item.IsMissing).ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -234,8 +233,7 @@ public sealed class DriversPageViewModel : ModulePageViewModel
                     item.Name,
                     FormatDriverDetailWithCatalog(item, catalogMatches),
                     Text(item.IsMissing ? "StatusMissingDriver" : "StatusHardware"),
-                    isTestable: true, isFixable: true,
-                    isMissingDriver: item.IsMissing, officialDriverSource: source);
+                    IsMissingDriver: item.IsMissing, OfficialDriverSource: source);
             });
         return updateItems.Concat(deviceItems).ToArray();
     }
@@ -331,7 +329,7 @@ public sealed class DriversPageViewModel : ModulePageViewModel
             ? string.Format(Text("DriverMissingDescription"), item.DeviceId)
             : FormatDriverDetail(item);
         if (!matches.TryGetValue(item.DeviceId, out var match)) return detail;
-        var origin = Text(match.Package.SourceKind == Domain.Models.DriverCatalogSourceKind.OfficialSupport
+        var origin = Text(match.Package.SourceKind == Domain.Models.DriverCatalogSourceKind.OfficialSupportPage
             ? "DriverCatalogOfficialSupport"
             : "DriverCatalogVerifiedPackage");
         return detail + " · " + string.Format(Text("DriverCatalogMatchFormat"),
@@ -342,7 +340,7 @@ public sealed class DriversPageViewModel : ModulePageViewModel
     {
         Domain.Models.DriverCatalogState.Ready => string.Format(Text("CatalogReadyFormat"),
             status.CatalogVersion, status.EntryCount),
-        Domain.Models.DriverCatalogState.Unavailable => Text("CatalogOffline"),
+        Domain.Models.DriverCatalogState.Offline => Text("CatalogOffline"),
         Domain.Models.DriverCatalogState.Invalid => Text("CatalogInvalid"),
         _ => Text("CatalogMissing")
     };

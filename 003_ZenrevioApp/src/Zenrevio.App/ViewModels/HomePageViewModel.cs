@@ -504,7 +504,7 @@ public sealed class HomePageViewModel : PageViewModel
             Localization["SystemAnalysisDescription"],
             "system-analysis",
             CanCancel: false,
-            SafeToRetry: true);
+            RequiresElevation: false);
         try
         {
             await coordinator.RunAsync(

@@ -30,8 +30,8 @@ public abstract class ModulePageViewModel : PageViewModel
         NotificationCenter notifications,
         string titleKey,
         string descriptionKey,
-        string? actionKey,
-        string? undoKey,
+        string? actionKey = null,
+        string? undoKey = null,
         bool isGlobalAction = false,
         bool requiresAdministrator = false)
         : base(localization, titleKey)

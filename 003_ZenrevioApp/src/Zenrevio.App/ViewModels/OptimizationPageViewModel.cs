@@ -210,13 +210,13 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
     public async Task SetMemoryAutoReliefEnabledAsync(bool enabled)
     {
         if (settingsUpdate is null) return;
-        await settingsUpdate.UpdateAsync(settings => settings with { MemoryAutoReliefEnabled = enabled });
+        await settingsUpdate.UpdateAsync(settings => settings with { MemoryAutoReliefEnabled = enabled }, CancellationToken.None);
     }
 
     public async Task SetMemoryAutoReliefThresholdAsync(int thresholdPercent)
     {
         if (settingsUpdate is null || thresholdPercent < 80 || thresholdPercent > 95) return;
-        await settingsUpdate.UpdateAsync(settings => settings with { MemoryAutoReliefThresholdPercent = thresholdPercent });
+        await settingsUpdate.UpdateAsync(settings => settings with { MemoryAutoReliefThresholdPercent = thresholdPercent }, CancellationToken.None);
     }
 
     private async Task RefreshMemorySnapshotAsync()
@@ -276,9 +276,9 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
                 Text(item.IsApplied ? "StatusApplied" : "StatusAvailable"),
                 !item.IsApplied,
                 item.IsApplied && item.HasBackup,
-                category: Text(CategoryResourceKey(item.Category)),
-                isChecked: item.IsApplied,
-                caution: item.Risk == RiskLevel.Normal
+                Category: Text(CategoryResourceKey(item.Category)),
+                IsOn: item.IsApplied,
+                Badge: item.Risk == RiskLevel.Normal
                     ? null
                     : Text("RiskCaution")))];
 
@@ -328,23 +328,23 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
                     : item.Description + " · " + item.StartMode;
                 var detail = adviceKey is null ? state : Text(adviceKey) + " · " + state;
                 return new ModuleItemViewModel(
-                    id: item.Name,
-                    title: item.DisplayName,
-                    meta: detail,
-                    state: Text(item.IsProtected
+                    Id: item.Name,
+                    Title: item.DisplayName,
+                    Detail: detail,
+                    Status: Text(item.IsProtected
                         ? "StatusProtected"
                         : item.State.Equals("Running", StringComparison.OrdinalIgnoreCase)
                             ? "StatusRunning"
                             : "StatusStopped"),
-                    canAct: item.CanManage,
-                    hasBackup: item.HasStartModeBackup,
-                    category: Text(adviceLevel switch
+                    CanAct: item.CanManage,
+                    CanUndo: item.HasStartModeBackup,
+                    Category: Text(adviceLevel switch
                     {
                         ServiceAdvice.SafeToStop => "ServiceGroupSafe",
                         ServiceAdvice.MayStopIfUnused => "ServiceGroupConditional",
                         _ => "ServiceGroupOther",
                     }),
-                    isChecked: false);
+                    IsOn: false);
             })];
     }
 
@@ -418,7 +418,7 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
     {
         if (!IsServiceMode || item is null || !item.CanAct) return Task.CompletedTask;
         return confirmation.Confirm(Text("ConfirmTitle"), string.Format(Text("ServiceRestartConfirm"), item.Title))
-            ? ExecuteServiceActionAndReloadAsync(() => windowsServices.RestartAsync(item.Id))
+            ? ExecuteServiceActionAndReloadAsync(() => windowsServices.RestartAsync(item.Id, CancellationToken.None))
             : Task.CompletedTask;
     }
 
@@ -435,7 +435,7 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
         };
         return confirmation.Confirm(Text("ConfirmTitle"),
                 string.Format(Text("ServiceStartModeConfirm"), item.Title, Text(ServiceStartModeKey(next))))
-            ? ExecuteServiceActionAndReloadAsync(() => windowsServices.SetStartModeAsync(item.Id, next))
+            ? ExecuteServiceActionAndReloadAsync(() => windowsServices.SetStartModeAsync(item.Id, next, CancellationToken.None))
             : Task.CompletedTask;
     }
 

@@ -21,7 +21,7 @@ public sealed class RepairPageViewModel : ModulePageViewModel
         NotificationCenter notifications,
         IMaintenanceService maintenance,
         IConfirmationService confirmation)
-        : base(localization, notifications, "NavRepair", "RepairDescription", actionTextKey: "ActionRun")
+        : base(localization, notifications, "NavRepair", "RepairDescription", actionKey: "ActionRun")
     {
         this.maintenance = maintenance;
         this.confirmation = confirmation;
@@ -35,8 +35,7 @@ public sealed class RepairPageViewModel : ModulePageViewModel
             Text(OperationTitleKey(operation)),
             Text(OperationDescriptionKey(operation)),
             Text(OperationStatusKey(operation)),
-            isEnabled: DistributionPolicy.AllowsAdministratorActions || !RequiresAdministrator(operation),
-            canPerform: true)).ToArray();
+            CanAct: DistributionPolicy.AllowsAdministratorActions || !RequiresAdministrator(operation))).ToArray();
     }
 
     protected override async Task<ServiceActionResult> PerformActionAsync(
@@ -76,26 +75,26 @@ public sealed class RepairPageViewModel : ModulePageViewModel
         MaintenanceOperation.SystemFileVerify => "system-file-verify",
         MaintenanceOperation.DiskScan => "disk-scan",
         MaintenanceOperation.StoreCacheReset => "store-cache-reset",
-        MaintenanceOperation.WindowsUpdate => "windows-update",
-        MaintenanceOperation.Troubleshoot => "troubleshoot",
-        MaintenanceOperation.Recovery => "recovery",
-        MaintenanceOperation.StorageSense => "storage-sense",
-        MaintenanceOperation.TemporaryFiles => "temporary-files",
-        MaintenanceOperation.CleanupRecommendations => "cleanup-recommendations",
+        MaintenanceOperation.OpenWindowsUpdate => "windows-update",
+        MaintenanceOperation.OpenTroubleshoot => "troubleshoot",
+        MaintenanceOperation.OpenRecovery => "recovery",
+        MaintenanceOperation.OpenStorageSense => "storage-sense",
+        MaintenanceOperation.OpenTemporaryFiles => "temporary-files",
+        MaintenanceOperation.OpenCleanupRecommendations => "cleanup-recommendations",
         MaintenanceOperation.NetworkFlushDns => "network-flush-dns",
         MaintenanceOperation.NetworkResetWinsock => "network-reset-winsock",
         MaintenanceOperation.NetworkResetTcpIp => "network-reset-tcpip",
         MaintenanceOperation.NetworkResetProxy => "network-reset-proxy",
         MaintenanceOperation.MemoryDiagnostic => "memory-diagnostic",
-        MaintenanceOperation.SystemProtection => "system-protection",
-        MaintenanceOperation.DriveOptimization => "drive-optimization",
-        MaintenanceOperation.StoreUpdates => "store-updates",
-        MaintenanceOperation.RestorePoint => "restore-point",
-        MaintenanceOperation.IconCache => "icon-cache",
-        MaintenanceOperation.ExplorerHistory => "explorer-history",
+        MaintenanceOperation.OpenSystemProtection => "system-protection",
+        MaintenanceOperation.OpenDriveOptimization => "drive-optimization",
+        MaintenanceOperation.OpenStoreUpdates => "store-updates",
+        MaintenanceOperation.CreateRestorePoint => "restore-point",
+        MaintenanceOperation.IconCacheRebuild => "icon-cache",
+        MaintenanceOperation.ExplorerHistoryClear => "explorer-history",
         MaintenanceOperation.ComponentCleanup => "component-cleanup",
-        MaintenanceOperation.WindowsUpdateCache => "windows-update-cache",
-        MaintenanceOperation.DeliveryOptimizationCache => "delivery-optimization-cache",
+        MaintenanceOperation.WindowsUpdateCacheClear => "windows-update-cache",
+        MaintenanceOperation.DeliveryOptimizationCacheClear => "delivery-optimization-cache",
         MaintenanceOperation.DriveOptimize => "drive-optimize",
         MaintenanceOperation.DnsCloudflare => "dns-cloudflare",
         MaintenanceOperation.DnsGoogle => "dns-google",
@@ -110,26 +109,26 @@ public sealed class RepairPageViewModel : ModulePageViewModel
         MaintenanceOperation.SystemFileVerify => "RepairSystemFilesVerify",
         MaintenanceOperation.DiskScan => "RepairDiskScan",
         MaintenanceOperation.StoreCacheReset => "RepairStoreCache",
-        MaintenanceOperation.WindowsUpdate => "RepairWindowsUpdate",
-        MaintenanceOperation.Troubleshoot => "RepairTroubleshoot",
-        MaintenanceOperation.Recovery => "RepairRecovery",
-        MaintenanceOperation.StorageSense => "RepairStorageSense",
-        MaintenanceOperation.TemporaryFiles => "RepairTemporaryFiles",
-        MaintenanceOperation.CleanupRecommendations => "RepairCleanupRecommendations",
+        MaintenanceOperation.OpenWindowsUpdate => "RepairWindowsUpdate",
+        MaintenanceOperation.OpenTroubleshoot => "RepairTroubleshoot",
+        MaintenanceOperation.OpenRecovery => "RepairRecovery",
+        MaintenanceOperation.OpenStorageSense => "RepairStorageSense",
+        MaintenanceOperation.OpenTemporaryFiles => "RepairTemporaryFiles",
+        MaintenanceOperation.OpenCleanupRecommendations => "RepairCleanupRecommendations",
         MaintenanceOperation.NetworkFlushDns => "RepairNetworkFlushDns",
         MaintenanceOperation.NetworkResetWinsock => "RepairNetworkResetWinsock",
         MaintenanceOperation.NetworkResetTcpIp => "RepairNetworkResetTcpIp",
         MaintenanceOperation.NetworkResetProxy => "RepairNetworkResetProxy",
         MaintenanceOperation.MemoryDiagnostic => "RepairMemoryDiagnostic",
-        MaintenanceOperation.SystemProtection => "RepairSystemProtection",
-        MaintenanceOperation.DriveOptimization => "RepairDriveOptimization",
-        MaintenanceOperation.StoreUpdates => "RepairStoreUpdates",
-        MaintenanceOperation.RestorePoint => "RepairRestorePoint",
-        MaintenanceOperation.IconCache => "RepairIconCache",
-        MaintenanceOperation.ExplorerHistory => "RepairExplorerHistory",
+        MaintenanceOperation.OpenSystemProtection => "RepairSystemProtection",
+        MaintenanceOperation.OpenDriveOptimization => "RepairDriveOptimization",
+        MaintenanceOperation.OpenStoreUpdates => "RepairStoreUpdates",
+        MaintenanceOperation.CreateRestorePoint => "RepairRestorePoint",
+        MaintenanceOperation.IconCacheRebuild => "RepairIconCache",
+        MaintenanceOperation.ExplorerHistoryClear => "RepairExplorerHistory",
         MaintenanceOperation.ComponentCleanup => "RepairComponentCleanup",
-        MaintenanceOperation.WindowsUpdateCache => "RepairWindowsUpdateCache",
-        MaintenanceOperation.DeliveryOptimizationCache => "RepairDeliveryOptimizationCache",
+        MaintenanceOperation.WindowsUpdateCacheClear => "RepairWindowsUpdateCache",
+        MaintenanceOperation.DeliveryOptimizationCacheClear => "RepairDeliveryOptimizationCache",
         MaintenanceOperation.DriveOptimize => "RepairDriveOptimize",
         MaintenanceOperation.DnsCloudflare => "RepairDnsCloudflare",
         MaintenanceOperation.DnsGoogle => "RepairDnsGoogle",
@@ -141,13 +140,13 @@ public sealed class RepairPageViewModel : ModulePageViewModel
     private static string OperationDescriptionKey(MaintenanceOperation operation) => OperationTitleKey(operation) + "Description";
     private static string OperationStatusKey(MaintenanceOperation operation) => operation is MaintenanceOperation.ComponentRepair or MaintenanceOperation.SystemFileVerify
         or MaintenanceOperation.DiskScan or MaintenanceOperation.NetworkFlushDns or MaintenanceOperation.NetworkResetWinsock
-        or MaintenanceOperation.NetworkResetTcpIp or MaintenanceOperation.NetworkResetProxy or MaintenanceOperation.RestorePoint
+        or MaintenanceOperation.NetworkResetTcpIp or MaintenanceOperation.NetworkResetProxy or MaintenanceOperation.CreateRestorePoint
         || Infrastructure.Windows.Services.WindowsMaintenanceService.IsFullVersionOnly(operation) ? "StatusRequiresAdministrator" :
-        operation is MaintenanceOperation.StoreCacheReset or MaintenanceOperation.IconCache
-            or MaintenanceOperation.ExplorerHistory ? "StatusSafe" : "StatusOpensWindows";
+        operation is MaintenanceOperation.StoreCacheReset or MaintenanceOperation.IconCacheRebuild
+            or MaintenanceOperation.ExplorerHistoryClear ? "StatusSafe" : "StatusOpensWindows";
 
     private static bool RequiresAdministrator(MaintenanceOperation operation) => operation is MaintenanceOperation.ComponentRepair or MaintenanceOperation.SystemFileVerify
         or MaintenanceOperation.DiskScan or MaintenanceOperation.NetworkFlushDns or MaintenanceOperation.NetworkResetWinsock
-        or MaintenanceOperation.NetworkResetTcpIp or MaintenanceOperation.NetworkResetProxy or MaintenanceOperation.RestorePoint
+        or MaintenanceOperation.NetworkResetTcpIp or MaintenanceOperation.NetworkResetProxy or MaintenanceOperation.CreateRestorePoint
         || Infrastructure.Windows.Services.WindowsMaintenanceService.IsFullVersionOnly(operation);
 }

@@ -232,7 +232,7 @@ public sealed class ShellViewModel : ObservableObject
 
         CommandQuery = string.Empty;
         IsCommandCenterOpen = false;
-        if (result.Kind == CommandPaletteItemKind.Navigation)
+        if (result.Kind == CommandPaletteItemKind.Page)
         {
             NavigateTo(result.ActionId);
             return;

@@ -29,7 +29,7 @@ public sealed class InformationPageViewModel : ModulePageViewModel
     private readonly ISystemRepairService _repair;
 
     public InformationPageViewModel(LocalizationService localization, NotificationCenter notifications, ISystemInformationService information, ISystemRepairService repair)
-        : base(localization, notifications, "NavInformation", "InformationDescription", "ActionOpenSystemInformation", supportsGlobalAction: true)
+        : base(localization, notifications, "NavInformation", "InformationDescription", "ActionOpenSystemInformation", isGlobalAction: true)
     {
         _information = information;
         _repair = repair;
@@ -41,9 +41,9 @@ public sealed class InformationPageViewModel : ModulePageViewModel
     protected override async Task<IReadOnlyList<ModuleItemViewModel>> LoadItemsAsync(CancellationToken cancellationToken)
     {
         var values = await _information.GetAsync(cancellationToken);
-        var items = Fields.Where(field => values.ContainsKey(field.Key)).Select(field => new ModuleItemViewModel(field.Key, Text(field.Label), values[field.Key], Text("StatusInformation"), detailsVisible: true)).ToList();
+        var items = Fields.Where(field => values.ContainsKey(field.Key)).Select(field => new ModuleItemViewModel(field.Key, Text(field.Label), values[field.Key], Text("StatusInformation"))).ToList();
         items.AddRange(values.Where(pair => pair.Key.StartsWith("memory-module-", StringComparison.Ordinal)).OrderBy(pair => pair.Key, StringComparer.Ordinal)
-            .Select((pair, index) => new ModuleItemViewModel(pair.Key, string.Format(Text("InfoMemoryModuleFormat"), index + 1), pair.Value, Text("StatusInformation"), detailsVisible: true)));
+            .Select((pair, index) => new ModuleItemViewModel(pair.Key, string.Format(Text("InfoMemoryModuleFormat"), index + 1), pair.Value, Text("StatusInformation"))));
         return items;
     }
 

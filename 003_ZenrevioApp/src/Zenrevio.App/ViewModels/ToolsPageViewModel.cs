@@ -166,7 +166,7 @@ public sealed class ToolsPageViewModel : PageViewModel
         notifications.Publish(
             Title,
             Localization[copied ? "ToolsClipboardPlainTextCompleted" : "ToolsClipboardPlainTextUnavailable"],
-            copied ? NotificationLevel.Success : NotificationLevel.Info);
+            copied ? NotificationLevel.Success : NotificationLevel.Information);
     }
 
     private void PublishFailure()

@@ -1,1 +1,1 @@
-namespace Zenrevio.Application.Contracts; public interface ILocalLogService { Task WriteAsync(string level,string eventName,IReadOnlyDictionary<string,string> properties,CancellationToken cancellationToken); }
+namespace Zenrevio.Application.Contracts; public interface ILocalLogService { Task WriteAsync(string level,string eventName,IReadOnlyDictionary<string,string>? properties = null,CancellationToken cancellationToken = default); }

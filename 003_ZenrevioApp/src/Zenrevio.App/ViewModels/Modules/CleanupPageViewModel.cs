@@ -128,8 +128,8 @@ public sealed class CleanupPageViewModel : ModulePageViewModel
                     file.Name,
                     file.FullPath,
                     FormatBytes(file.Bytes),
-                    isSelected: true,
-                    canAct: true
+                    IsOn: true,
+                    CanAct: true
                 ))
                 .ToArray();
         }
@@ -146,8 +146,8 @@ public sealed class CleanupPageViewModel : ModulePageViewModel
                     )
                     : string.Format(Text("DiskFileDetailFormat"), entry.Bytes * 100d / total),
                 FormatBytes(entry.Bytes),
-                isSelected: true,
-                canAct: true
+                IsOn: true,
+                CanAct: true
             ))
             .ToArray();
     }

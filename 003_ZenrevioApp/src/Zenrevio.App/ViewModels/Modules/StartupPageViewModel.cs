@@ -49,8 +49,8 @@ public sealed class StartupPageViewModel : ModulePageViewModel
                 Text("BootTimeTitle"),
                 Text("BootTimeNeedsAdministrator"),
                 "—",
-                isSelected: false,
-                canAct: false
+                IsOn: false,
+                CanAct: false
             ));
         }
         else if (boot?.Duration is { } duration)
@@ -60,8 +60,8 @@ public sealed class StartupPageViewModel : ModulePageViewModel
                 Text("BootTimeTitle"),
                 boot.LastBootStart?.ToString("g") ?? string.Empty,
                 string.Format(Text("SecondsFormat"), Math.Round(duration.TotalSeconds)),
-                isSelected: false,
-                canAct: false
+                IsOn: false,
+                CanAct: false
             ));
         }
 
@@ -81,8 +81,8 @@ public sealed class StartupPageViewModel : ModulePageViewModel
                 entry.Name,
                 Text(entry.Impact == "system" ? "StartupSystemEntry" : "StartupUserEntry"),
                 status,
-                entry.IsEnabled,
-                canAct: true
+                IsOn: entry.IsEnabled,
+                CanAct: true
             ));
         }
 

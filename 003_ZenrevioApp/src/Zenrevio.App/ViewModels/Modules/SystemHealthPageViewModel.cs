@@ -62,8 +62,8 @@ public sealed class SystemHealthPageViewModel : ModulePageViewModel
                 Text("SecurityScore"),
                 Text("SecurityScoreDetail"),
                 score is null ? "—" : $"{score}/100",
-                isSelected: false,
-                canAct: false
+                IsOn: false,
+                CanAct: false
             ));
             items.AddRange(securityTask.Result.Select(check => new ModuleItemViewModel(
                 "security-" + check.Id,
@@ -72,9 +72,8 @@ public sealed class SystemHealthPageViewModel : ModulePageViewModel
                     ? Text("SecurityDetail" + check.State)
                     : check.Detail,
                 Text("SecurityState" + check.State),
-                isSelected: check.State != SecurityState.Protected
-                    && SecurityFixTargets.ContainsKey(check.Id),
-                canAct: false
+                CanAct: check.State != SecurityState.Good
+                    && SecurityFixTargets.ContainsKey(check.Id)
             )));
         }
 
@@ -85,8 +84,8 @@ public sealed class SystemHealthPageViewModel : ModulePageViewModel
                 Text(SystemInformationKey(pair.Key)),
                 pair.Value,
                 Text("StatusInformation"),
-                isSelected: false,
-                canAct: false
+                IsOn: false,
+                CanAct: false
             )));
         items.AddRange(healthTask.Result.Select(item => new ModuleItemViewModel(
             item.Id,
@@ -98,8 +97,8 @@ public sealed class SystemHealthPageViewModel : ModulePageViewModel
                 "warning" => "StatusWarning",
                 _ => "StatusAttention",
             }),
-            isSelected: false,
-            canAct: false
+            IsOn: false,
+            CanAct: false
         )));
         return items;
     }

@@ -9,5 +9,7 @@ public enum HardwareSensorKind
     Fan,
     Clock,
     Power,
-    Voltage
+    Voltage,
+    Storage,
+    TransferRate = Network
 }
