@@ -15,6 +15,7 @@ public sealed class NavigationItemViewModel : ObservableObject
         {
             OnPropertyChanged(nameof(DisplayName));
             OnPropertyChanged(nameof(GroupDisplayName));
+            OnPropertyChanged(nameof(DockDisplayName));
         };
     }
 
