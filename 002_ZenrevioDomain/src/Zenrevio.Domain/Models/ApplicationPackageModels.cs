@@ -8,8 +8,8 @@ namespace Zenrevio.Domain.Models;
 public sealed record ApplicationPackage(
     string Id,
     string Name,
-    string Version,
-    Uri OfficialSource,
+    string? Version,
+    Uri? OfficialSource = null,
     string? Publisher = null,
     long? EstimatedSizeBytes = null,
     string? InstallLocation = null,

@@ -4,7 +4,7 @@ public sealed record DriverCatalogDevice(
     string DeviceId,
     IReadOnlyList<string> HardwareIds,
     IReadOnlyList<string> CompatibleIds,
-    string CurrentVersion,
+    string? CurrentVersion,
     int WindowsBuild,
     string Architecture,
     IReadOnlyList<string> SystemIds);

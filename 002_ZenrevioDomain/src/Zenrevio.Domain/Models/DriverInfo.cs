@@ -5,8 +5,8 @@ namespace Zenrevio.Domain.Models;
 public sealed record DriverInfo(
     string DeviceId,
     string Name,
-    string CurrentVersion,
-    string AvailableVersion,
+    string? CurrentVersion,
+    string? AvailableVersion,
     string? Provider = null,
     bool IsMissing = false,
     int? ProblemCode = null,

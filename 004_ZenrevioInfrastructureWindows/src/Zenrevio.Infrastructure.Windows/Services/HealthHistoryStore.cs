@@ -12,10 +12,10 @@ public sealed class HealthHistoryStore
     private readonly object gate = new();
     private int appendsSincePrune;
 
-    public HealthHistoryStore(string path, int capacity = DefaultCapacity)
+    public HealthHistoryStore(string path, int maxEntries = DefaultCapacity)
     {
         this.path = path;
-        this.capacity = capacity;
+        this.capacity = maxEntries;
     }
 
     public void Append(HealthSample sample)

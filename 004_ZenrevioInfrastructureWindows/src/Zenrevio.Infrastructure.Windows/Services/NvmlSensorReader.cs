@@ -4,6 +4,19 @@ using Zenrevio.Domain.Models;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
 
+/// <summary>One NVML reading of a GPU; a value is null where the driver does not report it.</summary>
+public sealed record NvmlGpuSnapshot(
+    uint Index,
+    string Name,
+    uint? TemperatureC,
+    uint? LoadPercent,
+    ulong? MemoryUsedBytes,
+    ulong? MemoryTotalBytes,
+    uint? PowerMilliwatts,
+    uint? FanPercent,
+    uint? CoreClockMhz,
+    uint? MemoryClockMhz);
+
 /// <summary>
 /// Read-only NVIDIA telemetry through the vendor-installed nvml.dll. No driver,
 /// device control or clock state is changed.

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json;
 using Zenrevio.Domain.Models;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
@@ -76,5 +77,41 @@ public sealed class OneDriveSetupProfileService
         }
 
         return SetupProfileCodec.Deserialize(Encoding.UTF8.GetString(bytes));
+    }
+}
+
+/// <summary>The JSON form of the setup profile that the cloud keeps: its own fields only, checked on the way in.</summary>
+public static class SetupProfileCodec
+{
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+
+    public static string Serialize(SetupProfileDocument profile)
+    {
+        ArgumentNullException.ThrowIfNull(profile);
+        return JsonSerializer.Serialize(profile, JsonOptions);
+    }
+
+    public static SetupProfileDocument Deserialize(string json)
+    {
+        SetupProfileDocument? profile;
+        try
+        {
+            profile = JsonSerializer.Deserialize<SetupProfileDocument>(json, JsonOptions);
+        }
+        catch (JsonException exception)
+        {
+            throw new InvalidDataException("The cloud setup profile is not valid JSON.", exception);
+        }
+
+        if (profile is not { SchemaVersion: 1, Selection.OptimizationIds: not null, Selection.ApplicationIds: not null }
+            || profile.Revision < 0
+            || string.IsNullOrWhiteSpace(profile.Theme)
+            || string.IsNullOrWhiteSpace(profile.Language)
+            || profile.Selection.OptimizationIds.Concat(profile.Selection.ApplicationIds).Any(string.IsNullOrWhiteSpace))
+        {
+            throw new InvalidDataException("The cloud setup profile is invalid.");
+        }
+
+        return profile;
     }
 }

@@ -201,7 +201,7 @@ public sealed class SqliteDriverCatalogRepository : IAsyncDisposable
 	{
 		if (Interlocked.Exchange(ref providerInitialized, 1) == 0)
 		{
-			SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_winsqlite3());
+			SQLitePCL.Batteries_V2.Init();
 		}
 	}
 

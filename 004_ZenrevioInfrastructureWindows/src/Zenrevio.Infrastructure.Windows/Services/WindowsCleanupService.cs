@@ -36,7 +36,7 @@ public sealed class WindowsCleanupService : ICleanupService
         Task.Run(() =>
         {
             var items = FindCandidates(cancellationToken);
-            return new CleanupResult(items.Sum(candidate => candidate.File.Length), items.Count, DryRun: false);
+            return new CleanupResult(items.Sum(candidate => candidate.File.Length), items.Count, WasApplied: false);
         }, cancellationToken);
 
     /// <summary>Finds stale candidates grouped by a reviewed category.</summary>

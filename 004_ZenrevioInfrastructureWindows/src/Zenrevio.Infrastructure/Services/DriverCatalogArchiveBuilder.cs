@@ -97,3 +97,28 @@ public static class DriverCatalogArchiveBuilder
         }
     }
 }
+
+/// <summary>Which links a driver catalog may carry and the program may open: HTTPS on a hardware or Windows vendor's own domain.</summary>
+public static class DriverCatalogBuildPolicy
+{
+    private static readonly string[] OfficialDomains =
+    [
+        "microsoft.com", "windowsupdate.com", "intel.com", "amd.com", "nvidia.com", "realtek.com",
+        "qualcomm.com", "mediatek.com", "broadcom.com", "marvell.com", "synaptics.com", "logitech.com",
+        "dell.com", "hp.com", "lenovo.com", "asus.com", "acer.com", "msi.com", "gigabyte.com",
+        "asrock.com", "samsung.com"
+    ];
+
+    public static bool IsOfficialSource(Uri? uri)
+    {
+        if (uri is null || !uri.IsAbsoluteUri || uri.Scheme != Uri.UriSchemeHttps
+            || uri.UserInfo.Length > 0 || !uri.IsDefaultPort)
+        {
+            return false;
+        }
+
+        string host = uri.IdnHost.TrimEnd('.');
+        return OfficialDomains.Any(domain => host.Equals(domain, StringComparison.OrdinalIgnoreCase)
+            || host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase));
+    }
+}

@@ -9,6 +9,17 @@ using Zenrevio.Domain.Policies;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
 
+/// <summary>A device of the Enum registry tree with the driver data read for it.</summary>
+public sealed record HardwareDriverCandidate(
+	string DeviceId,
+	string Name,
+	string? Version,
+	string? Provider,
+	string? DeviceClass,
+	bool HasHardwareId,
+	int? ProblemCode,
+	IReadOnlyList<string>? HardwareIds);
+
 [SupportedOSPlatform("windows")]
 public sealed class WindowsDriverService : IDriverService
 {

@@ -11,5 +11,6 @@ public enum HardwareSensorKind
     Power,
     Voltage,
     Storage,
-    TransferRate = Network
+    TransferRate = Network,
+    Usage = Load
 }
