@@ -1,3 +1,5 @@
+// Stand-ins in the Safe* family: Zenrevio has no update server to ask and shows no system notifications of its own,
+// so the update check knows of no newer version and a local notification is dropped.
 using Zenrevio.Application.Contracts;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
