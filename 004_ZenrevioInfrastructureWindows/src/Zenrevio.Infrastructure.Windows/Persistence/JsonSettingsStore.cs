@@ -54,7 +54,20 @@ public sealed class JsonSettingsStore : ISettingsStore
                 await JsonSerializer.SerializeAsync(stream, value, Options, cancellationToken).ConfigureAwait(false);
             }
 
-            File.Move(temporary, target, overwrite: true);
+            // Windows refuses to replace a file another handle holds open (the widget and the periodic readers
+            // load settings.json now and then), so the move is tried again for a moment.
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Move(temporary, target, overwrite: true);
+                    break;
+                }
+                catch (Exception exception) when (attempt < 10 && exception is IOException or UnauthorizedAccessException)
+                {
+                    await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+                }
+            }
         }
         finally
         {

@@ -171,5 +171,6 @@ public sealed partial class WindowsPowerManagementService : IPowerManagementServ
     private static partial Regex PlanLine();
 
     [DllImport("powrprof.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool GetPwrCapabilities([Out] byte[] capabilities);
 }
