@@ -141,7 +141,7 @@ public sealed class SetupWizardViewModel : ObservableObject
 
             foreach (var item in applicationTask.Result.OrderBy(item => item.Name))
             {
-                var choice = new SetupChoiceViewModel(item.Id, item.Name, item.Publisher ?? "winget ile sessiz kurulum", "application", RiskLevel.Low, savedApplications.Contains(item.Id));
+                var choice = new SetupChoiceViewModel(item.Id, item.Name, item.Publisher ?? localization["SetupSilentInstall"], "application", RiskLevel.Low, savedApplications.Contains(item.Id));
                 choice.PropertyChanged += ChoiceChanged;
                 ApplicationChoices.Add(choice);
             }
