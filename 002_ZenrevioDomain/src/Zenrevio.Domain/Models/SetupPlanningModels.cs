@@ -26,8 +26,8 @@ public enum SetupStepState
     Running,
     InteractionRequired,
     Completed,
-    Succeeded = Completed,
     Failed,
     Cancelled,
-    Skipped
+    Skipped,
+    Succeeded = Completed
 }
