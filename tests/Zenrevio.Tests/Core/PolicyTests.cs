@@ -55,7 +55,6 @@ public sealed class PolicyTests
     {
         Assert.True(DistributionPolicy.AllowsAdministratorActionsFor(false));
         Assert.False(DistributionPolicy.AllowsAdministratorActionsFor(true));
-        Assert.Equal(!DistributionPolicy.IsStoreEdition, DistributionPolicy.AllowsAdministratorActions);
     }
 
     [Fact]

@@ -4,15 +4,6 @@ using Zenrevio.Domain.Models;
 
 namespace Zenrevio.Tests.Games;
 
-internal sealed class TempFolder : IDisposable
-{
-    public string Path { get; } = Directory.CreateTempSubdirectory("zenrevio-games-").FullName;
-
-    public string File(string name) => System.IO.Path.Combine(Path, name);
-
-    public void Dispose() => Directory.Delete(Path, recursive: true);
-}
-
 internal sealed class FakeSettings(UserSettings settings) : ISettingsStore
 {
     public Task<UserSettings> LoadAsync(CancellationToken cancellationToken) => Task.FromResult(settings);

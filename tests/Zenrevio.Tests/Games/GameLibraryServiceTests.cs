@@ -1,4 +1,5 @@
 using Zenrevio.Infrastructure.Windows.Services;
+using Zenrevio.Tests.Infrastructure;
 
 namespace Zenrevio.Tests.Games;
 
@@ -8,7 +9,7 @@ public sealed class GameLibraryServiceTests
     public void SteamManifestGivesTheGameWithItsLargestNonHelperExecutable()
     {
         using var folder = new TempFolder();
-        var steamApps = Directory.CreateDirectory(folder.File("steamapps")).FullName;
+        var steamApps = Directory.CreateDirectory(folder.Combine("steamapps")).FullName;
         File.WriteAllText(Path.Combine(steamApps, "appmanifest_730.acf"),
             "\"AppState\"\n{\n\t\"appid\"\t\t\"730\"\n\t\"name\"\t\t\"Counter-Strike 2\"\n\t\"installdir\"\t\t\"CS\"\n}\n");
         var install = Path.Combine(steamApps, "common", "CS");

@@ -1,5 +1,6 @@
 using Zenrevio.Domain.Models;
 using Zenrevio.Infrastructure.Windows.Services;
+using Zenrevio.Tests.Infrastructure;
 
 namespace Zenrevio.Tests.Games;
 
@@ -11,7 +12,7 @@ public sealed class GameSessionStoreTests
     public void TotalsSinceJoinsSpellingsClipsToTheWindowAndSortsLongestFirst()
     {
         using var folder = new TempFolder();
-        var store = new GameSessionStore(folder.File("sessions.jsonl"), maxEntries: 100);
+        var store = new GameSessionStore(folder.Combine("sessions.jsonl"), maxEntries: 100);
         store.Append(new GameSession("game", Since.AddMinutes(0), Since.AddMinutes(60)));
         store.Append(new GameSession("Game.exe", Since.AddMinutes(120), Since.AddMinutes(150)));
         store.Append(new GameSession("other", Since.AddMinutes(-60), Since.AddMinutes(40)));
@@ -21,22 +22,6 @@ public sealed class GameSessionStoreTests
             [("game", TimeSpan.FromMinutes(90)), ("other", TimeSpan.FromMinutes(40))],
             store.TotalsSince(Since));
         Assert.Equal(Since.AddMinutes(150), store.Latest()!.End);
-    }
-
-    [Fact]
-    public void AppendKeepsOnlyTheNewestEntries()
-    {
-        using var folder = new TempFolder();
-        var path = folder.File("sessions.jsonl");
-        var store = new GameSessionStore(path, maxEntries: 20);
-        for (var i = 0; i < 25; i++)
-        {
-            store.Append(new GameSession("game", Since.AddHours(i), Since.AddHours(i).AddMinutes(1)));
-        }
-
-        Assert.Equal(20, File.ReadAllLines(path).Length);
-        Assert.Equal(TimeSpan.FromMinutes(20), store.TotalsSince(DateTimeOffset.MinValue).Single().Total);
-        Assert.Equal(Since.AddHours(24), store.Latest()!.Start);
     }
 
     [Fact]

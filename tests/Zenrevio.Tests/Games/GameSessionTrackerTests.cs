@@ -1,5 +1,6 @@
 using Zenrevio.Domain.Models;
 using Zenrevio.Infrastructure.Windows.Services;
+using Zenrevio.Tests.Infrastructure;
 
 namespace Zenrevio.Tests.Games;
 
@@ -15,8 +16,8 @@ public sealed class GameSessionTrackerTests
         => new(
             new FakeLibrary(new GameInfo("steam:1", "The Game", "Steam", folder.Path, "Game.exe")),
             power,
-            new GameSessionStore(folder.File("sessions.jsonl"), 100),
-            folder.File("auto-profile-state.json"),
+            new GameSessionStore(folder.Combine("sessions.jsonl"), 100),
+            folder.Combine("auto-profile-state.json"),
             new FakeSettings(new UserSettings
             {
                 AutoProfiles = [new("game.exe", performance, Enabled: ruleEnabled), new("tool", performance)],
@@ -41,17 +42,17 @@ public sealed class GameSessionTrackerTests
         running.Add("Game");
         await tracker.PollAsync(default);
         Assert.Equal(ruleEnabled ? performance : balanced, power.Active);
-        Assert.Equal(ruleEnabled, File.Exists(folder.File("auto-profile-state.json")));
+        Assert.Equal(ruleEnabled, File.Exists(folder.Combine("auto-profile-state.json")));
         Assert.Equal(ruleEnabled ? 1 : 0, memory.Reliefs.Count);
 
         now = Start.AddMinutes(30);
         running.Remove("Game");
         await tracker.PollAsync(default);
         Assert.Equal(balanced, power.Active);
-        Assert.False(File.Exists(folder.File("auto-profile-state.json")));
+        Assert.False(File.Exists(folder.Combine("auto-profile-state.json")));
         Assert.Equal([("The Game", Start, now)], ended);
         Assert.Equal(new GameSession("game", Start, now),
-            new GameSessionStore(folder.File("sessions.jsonl"), 100).Latest());
+            new GameSessionStore(folder.Combine("sessions.jsonl"), 100).Latest());
     }
 
     [Fact]
@@ -65,6 +66,6 @@ public sealed class GameSessionTrackerTests
 
         await Create(folder, power, new FakeMemory()).RestorePlanAsync(default);
         Assert.Equal(balanced, power.Active);
-        Assert.False(File.Exists(folder.File("auto-profile-state.json")));
+        Assert.False(File.Exists(folder.Combine("auto-profile-state.json")));
     }
 }

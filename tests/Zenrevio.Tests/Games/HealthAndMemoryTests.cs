@@ -1,5 +1,6 @@
 using Zenrevio.Domain.Models;
 using Zenrevio.Infrastructure.Windows.Services;
+using Zenrevio.Tests.Infrastructure;
 
 namespace Zenrevio.Tests.Games;
 
@@ -18,7 +19,7 @@ public sealed class HealthAndMemoryTests
     public async Task RecorderAppendsAtMostOneCompleteSampleAMinute()
     {
         using var folder = new TempFolder();
-        var store = new HealthHistoryStore(folder.File("health.jsonl"));
+        var store = new HealthHistoryStore(folder.Combine("health.jsonl"));
         var times = new Queue<DateTimeOffset>([T0, T0.AddSeconds(30), T0.AddSeconds(61), T0.AddSeconds(62)]);
         var monitor = new FakeMonitor(Reading(10), Reading(20), Reading(30, withDisk: false), Reading(40));
 

@@ -7,17 +7,20 @@ namespace Zenrevio.Tests.Localization;
 public sealed class AppStringsTests
 {
     private static readonly string[] Languages = ["en-US", "tr-TR"];
+    private static readonly Regex CodeLookup = new(@"(?:\b[Ll]ocalization\[|\bText\()""(\w+)""[\])]");
+    private static readonly Regex XamlLookup = new(@"\{Binding \[(\w+)\]");
+    private static readonly Regex Placeholder = new(@"\{(\d+)(?:,-?\d+)?(?::[^{}]*)?\}");
 
     [Fact]
     public void EveryKeyIsTranslatedInBothLanguages()
     {
         var root = FindRoot();
+        var keys = ScanLookups(root).Union(Read(root, "en-US").Keys).ToList();
         var missing = new List<string>();
         foreach (var language in Languages)
         {
             var strings = Read(root, language);
-            missing.AddRange(ReadList(root, "localization-keys.txt")
-                .Select(line => line.Trim())
+            missing.AddRange(keys
                 .Where(key => !strings.ContainsKey(key))
                 .Select(key => $"{language}: {key} is missing"));
             missing.AddRange(strings.Where(pair => string.IsNullOrWhiteSpace(pair.Value)).Select(pair => $"{language}: {pair.Key} is empty"));
@@ -30,19 +33,18 @@ public sealed class AppStringsTests
     public void FormatStringsUseExactlyTheirArguments()
     {
         var root = FindRoot();
+        var english = Read(root, "en-US");
         var wrong = new List<string>();
         foreach (var language in Languages)
         {
             var strings = Read(root, language);
-            foreach (var parts in ReadList(root, "localization-format-keys.txt").Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+            foreach (var (key, englishValue) in english.Where(pair => Placeholders(pair.Value).Any()))
             {
-                var count = int.Parse(parts[1]);
-                var value = strings.GetValueOrDefault(parts[0], string.Empty);
-                var used = Regex.Matches(value.Replace("{{", string.Empty).Replace("}}", string.Empty), @"\{(\d+)(?:,-?\d+)?(?::[^{}]*)?\}")
-                    .Select(match => int.Parse(match.Groups[1].Value)).Distinct().Order();
-                if (!used.SequenceEqual(Enumerable.Range(0, count)) || !CanFormat(value, count))
+                var count = Placeholders(englishValue).Count();
+                var value = strings.GetValueOrDefault(key, string.Empty);
+                if (!Placeholders(value).SequenceEqual(Enumerable.Range(0, count)) || !CanFormat(value, count))
                 {
-                    wrong.Add($"{language}: {parts[0]} = {value}");
+                    wrong.Add($"{language}: {key} = {value}");
                 }
             }
         }
@@ -68,9 +70,17 @@ public sealed class AppStringsTests
             .Root!.Elements("data")
             .ToDictionary(data => (string)data.Attribute("name")!, data => (string?)data.Element("value") ?? string.Empty);
 
-    private static IEnumerable<string> ReadList(string root, string name) =>
-        File.ReadLines(Path.Combine(root, "..", "shared", "notes", name))
-            .Where(line => line.Trim().Length > 0 && !line.StartsWith('#'));
+    private static IEnumerable<int> Placeholders(string value) =>
+        Placeholder.Matches(value.Replace("{{", string.Empty).Replace("}}", string.Empty))
+            .Select(match => int.Parse(match.Groups[1].Value)).Distinct().Order();
+
+    // The literal keys the App looks up: Localization["Key"] and Text("Key") in code, {Binding [Key], ...} in XAML.
+    private static IEnumerable<string> ScanLookups(string root) =>
+        Directory.EnumerateFiles(Path.Combine(root, "003_ZenrevioApp", "src"), "*.*", SearchOption.AllDirectories)
+            .Where(path => path.EndsWith(".cs") || path.EndsWith(".xaml"))
+            .SelectMany(path => (path.EndsWith(".cs") ? CodeLookup : XamlLookup).Matches(File.ReadAllText(path)))
+            .Select(match => match.Groups[1].Value)
+            .Distinct();
 
     // The build output may live outside the repository (--artifacts-path), so the source path is the fallback.
     private static string FindRoot([CallerFilePath] string sourcePath = "")

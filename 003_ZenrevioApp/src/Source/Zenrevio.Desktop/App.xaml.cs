@@ -427,17 +427,21 @@ namespace Zenrevio.App
             services.AddSingleton(provider => new OneDriveSetupProfileService(
                 provider.GetRequiredService<HttpClient>(),
                 (ISetupAccessTokenProvider)provider.GetRequiredService<ISetupAccountService>()));
-            services.AddSingleton<IDriverCatalogService>(provider =>
+            var catalogDirectory = Path.Combine(AppContext.BaseDirectory, "Catalog");
+            var publicKeyPath = Path.Combine(catalogDirectory, "catalog-public-key.pem");
+            if (File.Exists(publicKeyPath))
             {
-                var catalogDirectory = Path.Combine(AppContext.BaseDirectory, "Catalog");
-                var publicKeyPath = Path.Combine(catalogDirectory, "catalog-public-key.pem");
-                var publicKeyPem = File.Exists(publicKeyPath) ? File.ReadAllText(publicKeyPath) : string.Empty;
-                return new WindowsDriverCatalogService(
-                    AppPaths.DriverCatalog,
-                    catalogDirectory,
-                    publicKeyPem,
-                    provider.GetRequiredService<HttpClient>());
-            });
+                // Without a key the Drivers page keeps its own empty catalog and shows "catalog missing".
+                services.AddSingleton<IDriverCatalogService>(provider =>
+                {
+                    var publicKeyPem = File.ReadAllText(publicKeyPath);
+                    return new WindowsDriverCatalogService(
+                        AppPaths.DriverCatalog,
+                        catalogDirectory,
+                        publicKeyPem,
+                        provider.GetRequiredService<HttpClient>());
+                });
+            }
             services.AddSingleton<IDriverUpdateDiscoveryService, WindowsDriverUpdateClient>();
             services.AddSingleton<IPowerToolsService, WindowsPowerToolsService>();
             services.AddSingleton<IOptimizationService, WindowsOptimizationService>();
