@@ -33,14 +33,16 @@ public sealed class AppStringsTests
     public void FormatStringsUseExactlyTheirArguments()
     {
         var root = FindRoot();
-        var english = Read(root, "en-US");
+        var formats = Read(root, "en-US")
+            .Select(pair => (pair.Key, Count: Placeholders(pair.Value).Count()))
+            .Where(format => format.Count > 0)
+            .ToList();
         var wrong = new List<string>();
         foreach (var language in Languages)
         {
             var strings = Read(root, language);
-            foreach (var (key, englishValue) in english.Where(pair => Placeholders(pair.Value).Any()))
+            foreach (var (key, count) in formats)
             {
-                var count = Placeholders(englishValue).Count();
                 var value = strings.GetValueOrDefault(key, string.Empty);
                 if (!Placeholders(value).SequenceEqual(Enumerable.Range(0, count)) || !CanFormat(value, count))
                 {
