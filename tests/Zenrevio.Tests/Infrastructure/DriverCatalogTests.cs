@@ -77,6 +77,21 @@ public sealed class DriverCatalogTests
     }
 
     [Fact]
+    public async Task ACorruptPackagedManifestOrAnEmptyRemoteManifestFailsSoftly()
+    {
+        using var folder = new TempFolder();
+        using var signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Directory.CreateDirectory(folder.Combine("packaged"));
+        await File.WriteAllTextAsync(folder.Combine("packaged", "manifest.json"), "{ not json");
+        var service = new WindowsDriverCatalogService(folder.Combine("storage"), folder.Combine("packaged"),
+            signer.ExportSubjectPublicKeyInfoPem(), new HttpClient(new OneDriveSetupProfileServiceTests.CloudHandler(body: "null")),
+            new Uri("https://catalog.example/"));
+
+        Assert.Empty(await service.MatchAsync([new DriverInfo(IntelDisplayId + @"\3&1&0&10", "Intel UHD", "31.0.101.4000", null)], CancellationToken.None));
+        Assert.Equal("catalog-update-failed", (await service.RefreshAsync(true, CancellationToken.None)).StatusCode);
+    }
+
+    [Fact]
     public async Task BuildingRefusesAnUnofficialSourceOrADirectPackageWithoutItsHash()
     {
         using var folder = new TempFolder();

@@ -59,11 +59,12 @@ public sealed class LocalFileServiceTests
         var log = new LocalJsonLogService(folder.Path, new SensitiveDataSanitizer(@"C:\Users\alice"));
         File.WriteAllBytes(folder.Combine("zenrevio.log"), new byte[2 * 1024 * 1024]);
 
-        await log.WriteAsync("Error", @"Opening C:\Users\alice\save.dat failed: token=abc123 from 192.168.1.20", new Dictionary<string, string>
+        await log.WriteAsync("Error", @"Opening C:\Users\alice\save.dat failed: token=abc123 from 192.168.1.20 after 2048 ms", new Dictionary<string, string>
         {
             ["password"] = "hunter2",
             ["header"] = "Authorization: Bearer eyJhbGciOi",
-            ["folder"] = @"c:\users\ALICE\Documents"
+            ["folder"] = @"c:\users\ALICE\Documents",
+            ["peer"] = "Connected to 10.0.0.7:443 and 10.0.0.8."
         }, CancellationToken.None);
 
         Assert.Equal(2 * 1024 * 1024, new FileInfo(folder.Combine("zenrevio.1.log")).Length);
@@ -74,9 +75,10 @@ public sealed class LocalFileServiceTests
             Assert.DoesNotContain(secret, text);
         }
 
-        Assert.Equal(@"Opening %USERPROFILE%\save.dat failed: token=[REDACTED] from [REDACTED-IP]",
+        Assert.Equal(@"Opening %USERPROFILE%\save.dat failed: token=[REDACTED] from [REDACTED-IP] after 2048 ms",
             entry.RootElement.GetProperty("Event").GetString());
         Assert.Equal(@"%USERPROFILE%\Documents", entry.RootElement.GetProperty("Properties").GetProperty("folder").GetString());
+        Assert.Equal("Connected to [REDACTED-IP] and [REDACTED-IP].", entry.RootElement.GetProperty("Properties").GetProperty("peer").GetString());
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public sealed class OneDriveSetupProfileServiceTests
     }
 
     /// <summary>Keeps what was uploaded and serves it back, or answers with a fixed status and body.</summary>
-    private sealed class CloudHandler(HttpStatusCode status = HttpStatusCode.OK, string? body = null) : HttpMessageHandler
+    internal sealed class CloudHandler(HttpStatusCode status = HttpStatusCode.OK, string? body = null) : HttpMessageHandler
     {
         public List<(HttpMethod Method, Uri? Uri, string? Authorization)> Requests { get; } = [];
 

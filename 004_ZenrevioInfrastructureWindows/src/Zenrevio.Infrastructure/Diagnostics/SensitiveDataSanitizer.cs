@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 
 namespace Zenrevio.Infrastructure.Windows.Diagnostics;
@@ -14,7 +15,8 @@ public sealed partial class SensitiveDataSanitizer
         var result = string.IsNullOrEmpty(userProfilePath) ? text : Regex.Replace(text, Regex.Escape(userProfilePath), "%USERPROFILE%", RegexOptions.IgnoreCase);
         result = SecretPattern().Replace(result, match => $"{match.Groups[1].Value}[REDACTED]");
         result = BearerPattern().Replace(result, match => $"{match.Groups[1].Value} [REDACTED]");
-        result = NetworkAddressPattern().Replace(result, match => IPAddress.TryParse(match.Value, out _)
+        result = NetworkAddressPattern().Replace(result, match => IPEndPoint.TryParse(match.Value, out var endPoint)
+            && (endPoint.AddressFamily == AddressFamily.InterNetworkV6 || match.Value.Count(character => character == '.') == 3)
             ? "[REDACTED-IP]"
             : match.Value);
         return result;
@@ -29,7 +31,7 @@ public sealed partial class SensitiveDataSanitizer
     [GeneratedRegex("(?i)\\b(Bearer|Basic)\\s+[^\"'\\s,;}]+")]
     private static partial Regex BearerPattern();
 
-    [GeneratedRegex("(?<![0-9A-Fa-f:.])[0-9A-Fa-f:.]{3,}(?![0-9A-Fa-f:.])")]
+    [GeneratedRegex("(?<![0-9A-Fa-f:.])[0-9A-Fa-f:.]{2,}[0-9A-Fa-f:](?![0-9A-Fa-f:]|\\.[0-9A-Fa-f:])")]
     private static partial Regex NetworkAddressPattern();
 
     [GeneratedRegex("(?i)^(password|passwd|token|api[_-]?key|secret|authorization)$")]
