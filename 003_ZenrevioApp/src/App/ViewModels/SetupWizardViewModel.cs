@@ -54,7 +54,7 @@ public sealed class SetupWizardViewModel : ObservableObject
         this.accountService = accountService;
         this.cloudProfileService = cloudProfileService;
         NextCommand = new AsyncRelayCommand(_ => MoveNextAsync(), _ => !IsBusy && CurrentStage < 4);
-        BackCommand = new RelayCommand(_ => MoveBack(), _ => !IsBusy && CurrentStage > 0 && CurrentStage < 5);
+        BackCommand = new RelayCommand(_ => MoveBack(), _ => !IsBusy && CurrentStage > 0 && !IsFinished);
         ApplyCommand = new AsyncRelayCommand(_ => ApplyAsync(), _ => !IsBusy && CurrentStage == 4);
         SkipCommand = new AsyncRelayCommand(_ => SkipAsync(), _ => !IsBusy);
         CancelCommand = new RelayCommand(_ => operationCancellation?.Cancel(), _ => IsBusy);

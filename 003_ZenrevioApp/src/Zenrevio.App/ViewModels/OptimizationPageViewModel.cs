@@ -59,6 +59,7 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
                 OnPropertyChanged(nameof(UseOptimizationItemLayout));
                 OnPropertyChanged(nameof(ActionVisibility));
                 OnPropertyChanged(nameof(UndoVisibility));
+                OnPropertyChanged(string.Empty);
                 ReloadAsync();
             }
             OnPropertyChanged(nameof(SecondaryActionVisibility));
@@ -389,6 +390,7 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
             IsServiceMode = false;
             UpdateItemGrouping();
             OnPropertyChanged(nameof(UseOptimizationItemLayout));
+            OnPropertyChanged(string.Empty);
         }
         selectedCategoryFilter = categoryFilters.FirstOrDefault();
         OnPropertyChanged(nameof(SelectedCategoryFilter));
