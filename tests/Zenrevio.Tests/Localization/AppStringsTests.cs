@@ -68,7 +68,7 @@ public sealed class AppStringsTests
     }
 
     private static Dictionary<string, string> Read(string root, string language) =>
-        XDocument.Load(Path.Combine(root, "003_ZenrevioApp", "src", "Zenrevio.App", "Resources", $"Strings.{language}.resx"))
+        XDocument.Load(Path.Combine(root, "src", "Zenrevio.App", "Resources", $"Strings.{language}.resx"))
             .Root!.Elements("data")
             .ToDictionary(data => (string)data.Attribute("name")!, data => (string?)data.Element("value") ?? string.Empty);
 
@@ -78,7 +78,7 @@ public sealed class AppStringsTests
 
     // The literal keys the App looks up: Localization["Key"] and Text("Key") in code, {Binding [Key], ...} in XAML.
     private static IEnumerable<string> ScanLookups(string root) =>
-        Directory.EnumerateFiles(Path.Combine(root, "003_ZenrevioApp", "src"), "*.*", SearchOption.AllDirectories)
+        Directory.EnumerateFiles(Path.Combine(root, "src", "Zenrevio.App"), "*.*", SearchOption.AllDirectories)
             .Where(path => path.EndsWith(".cs") || path.EndsWith(".xaml"))
             .SelectMany(path => (path.EndsWith(".cs") ? CodeLookup : XamlLookup).Matches(File.ReadAllText(path)))
             .Select(match => match.Groups[1].Value)
