@@ -7,21 +7,21 @@ namespace Zenrevio.Domain.Policies
     using Zenrevio.Domain.Models;
 
     /// <summary>
-    /// Pure validation of the automation rule set (REQ-05-01).
+    /// Pure validation of the automation rule set.
     /// Keeping this policy outside the WPF layer means every rule is testable
     /// without launching a process or an interface.
     /// </summary>
     public static class AutoProfileRuleValidator
     {
-        /// <summary>Upper bound on configured rules — bounded enumeration (NFR-17).</summary>
+        /// <summary>Upper bound on configured rules — bounded enumeration.</summary>
         public const int MaximumRules = 32;
 
-        /// <summary>Longest executable name accepted (REQ-AP-01).</summary>
+        /// <summary>Longest executable name accepted.</summary>
         public const int MaximumNameLength = 64;
 
         /// <summary>
         /// A rule binds a process executable to a power plan. The executable name
-        /// is digits, letters, dot, underscore, hyphen and space only (REQ-AP-01).
+        /// is digits, letters, dot, underscore, hyphen and space only.
         /// </summary>
         public static bool IsValidProcessName(string name)
         {
@@ -56,7 +56,7 @@ namespace Zenrevio.Domain.Policies
     {
         /// <summary>
         /// True when the Microsoft Store edition was built. Defaults to false so
-        /// the direct edition keeps all elevated actions (NFR-15).
+        /// the direct edition keeps all elevated actions.
         /// </summary>
         public static bool IsStoreEdition { get; } = false;
 
@@ -77,9 +77,9 @@ namespace Zenrevio.Domain.Policies
     using Zenrevio.Domain.Models;
 
     /// <summary>
-    /// Weighted scoring of privacy and security checks for REQ‑04‑02‑07.
+    /// Weighted scoring of privacy and security checks.
     /// Unknown checks are excluded from the denominator and the score is marked incomplete,
-    /// satisfying REQ‑FN‑04‑02‑03 without guessing hidden state.
+    /// without guessing hidden state.
     /// </summary>
     public static class SecurityScorePolicy
     {
