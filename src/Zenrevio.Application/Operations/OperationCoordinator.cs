@@ -3,7 +3,7 @@ using Zenrevio.Domain.Models;
 
 namespace Zenrevio.Application.Operations;
 
-public sealed partial class OperationConflictException : InvalidOperationException
+public sealed class OperationConflictException : InvalidOperationException
 {
     public OperationConflictException(string resourceKey) : base(resourceKey) => ResourceKey = resourceKey;
 
