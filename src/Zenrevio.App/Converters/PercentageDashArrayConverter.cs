@@ -17,18 +17,18 @@ public sealed class PercentageDashArrayConverter : IValueConverter
         var percentage = value is double number && double.IsFinite(number)
             ? Math.Clamp(number, 0, 100)
             : 0;
-        var radius = double.TryParse(
+        var circumference = double.TryParse(
             parameter?.ToString(),
             NumberStyles.Float,
             CultureInfo.InvariantCulture,
-            out var parsedRadius)
-            ? Math.Max(1, parsedRadius)
+            out var parsedCircumference)
+            ? Math.Max(1, parsedCircumference)
             : 36;
-        var circumference = radius * percentage / 100;
+        var dash = circumference * percentage / 100;
         return new DoubleCollection
         {
-            Math.Max(0.01, circumference),
-            Math.Max(0.01, radius - circumference)
+            Math.Max(0.01, dash),
+            Math.Max(0.01, circumference - dash)
         };
     }
 
