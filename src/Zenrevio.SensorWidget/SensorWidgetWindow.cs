@@ -26,7 +26,7 @@ public sealed class SensorWidgetWindow : Window
     private readonly Process? parent;
     private readonly ISettingsStore settingsStore = new JsonSettingsStore(AppPaths.Root);
     private readonly IHardwareSensorService sensorService = new WindowsSafeHardwareSensorService();
-    private readonly IMemoryReliefService foreground = new WindowsMemoryReliefService();
+    private readonly IMemoryReliefService memoryRelief = new WindowsMemoryReliefService();
     private readonly CancellationTokenSource lifetime = new();
     private readonly DispatcherTimer timer = new();
     private readonly TextBlock text = new()
@@ -152,7 +152,7 @@ public sealed class SensorWidgetWindow : Window
         }
 
         bool hidden = text.Inlines.Count == 0
-            || settings.TaskbarSensorHideInFullscreen && foreground.IsForegroundFullScreen();
+            || settings.TaskbarSensorHideInFullscreen && memoryRelief.IsForegroundFullScreen();
         Visibility = hidden ? Visibility.Hidden : Visibility.Visible;
     }
 
