@@ -426,7 +426,7 @@ namespace Zenrevio.App
                     : new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle));
             services.AddSingleton(provider => new OneDriveSetupProfileService(
                 provider.GetRequiredService<HttpClient>(),
-                (ISetupAccessTokenProvider)provider.GetRequiredService<ISetupAccountService>()));
+                provider.GetRequiredService<ISetupAccountService>()));
             var catalogDirectory = Path.Combine(AppContext.BaseDirectory, "Catalog");
             var publicKeyPath = Path.Combine(catalogDirectory, "catalog-public-key.pem");
             if (File.Exists(publicKeyPath))
