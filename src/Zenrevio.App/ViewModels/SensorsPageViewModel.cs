@@ -115,7 +115,7 @@ public sealed class SensorsPageViewModel : PageViewModel, IDisposable
     public string StatusText { get => statusText; private set => SetProperty(ref statusText, value); }
     public string SelectionSummary =>
         string.Format(CultureInfo.CurrentCulture, Localization["SensorSelectionFormat"],
-            state.Settings.TaskbarSensorIds.Length, 6);
+            state.Settings.TaskbarSensorIds.Length, TaskbarSensorSelection.MaximumCount);
 
     public bool IsTaskbarEnabled
     {
@@ -232,7 +232,7 @@ public sealed class SensorsPageViewModel : PageViewModel, IDisposable
         ids.RemoveAll(id => id.Equals(item.Id, StringComparison.OrdinalIgnoreCase));
         if (selected)
         {
-            if (ids.Count >= 6)
+            if (ids.Count >= TaskbarSensorSelection.MaximumCount)
             {
                 item.RestoreSelection(false);
                 notifications.Publish(Title, Localization["SensorSelectionLimit"],
