@@ -176,7 +176,7 @@ public sealed class SettingsPageViewModel : PageViewModel
         {
             RunAtStartup = await startupService.IsStartupEnabledAsync(CancellationToken.None);
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             await ReportFailureAsync("startup.read-failed");
             notifications.Publish(Localization["SaveFailed"], Localization["StartupSettingFailed"], NotificationLevel.Error);
@@ -241,7 +241,7 @@ public sealed class SettingsPageViewModel : PageViewModel
             {
                 startupResult = await startupService.SetStartupEnabledAsync(RunAtStartup, CancellationToken.None);
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 await CompensateStartupSettingAsync(previousStartupState, previousRunAsAdministrator);
                 throw;
@@ -259,7 +259,7 @@ public sealed class SettingsPageViewModel : PageViewModel
             }
             notifications.Publish(Localization["SettingsSaved"], Localization["SettingsSavedDescription"], NotificationLevel.Success);
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             await ReportFailureAsync("startup.save-failed");
             notifications.Publish(Localization["SaveFailed"], Localization["StartupSettingFailed"], NotificationLevel.Error);
@@ -278,7 +278,7 @@ public sealed class SettingsPageViewModel : PageViewModel
             RunAtStartup = previousStartupState;
             RunAsAdministrator = previousRunAsAdministrator;
         }
-        catch (Exception compensationException)
+        catch (Exception)
         {
             await ReportFailureAsync("startup.compensation-failed");
         }
@@ -295,7 +295,7 @@ public sealed class SettingsPageViewModel : PageViewModel
             }
             return true;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             await ReportFailureAsync("settings.save-failed");
             notifications.Publish(Localization["SaveFailed"], SafeFailureMessage, NotificationLevel.Error);
@@ -314,7 +314,7 @@ public sealed class SettingsPageViewModel : PageViewModel
                 ArgumentList = { AppPaths.Logs }
             });
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             await ReportFailureAsync("logs.open-failed");
             notifications.Publish(Localization["OpenFolderFailed"], SafeFailureMessage, NotificationLevel.Error);
@@ -330,7 +330,7 @@ public sealed class SettingsPageViewModel : PageViewModel
             DiagnosticExcluded = string.Join(Environment.NewLine, preview.ExcludedItems.Select(key => $"• {Localization[key]}"));
             IsDiagnosticPreviewVisible = true;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             await ReportFailureAsync("diagnostics.preview-failed");
             notifications.Publish(Localization["DiagnosticsFailed"], SafeFailureMessage, NotificationLevel.Error);
@@ -346,7 +346,7 @@ public sealed class SettingsPageViewModel : PageViewModel
             IsDiagnosticPreviewVisible = false;
             notifications.Publish(Localization["DiagnosticsCreated"], string.Format(Localization["DiagnosticsCreatedDescription"], archive), NotificationLevel.Success);
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             await ReportFailureAsync("diagnostics.create-failed");
             notifications.Publish(Localization["DiagnosticsFailed"], SafeFailureMessage, NotificationLevel.Error);
@@ -363,7 +363,7 @@ public sealed class SettingsPageViewModel : PageViewModel
         {
             await errorReporting.RecordLocallyAsync(new SafeError(code, "A settings operation failed safely."), CancellationToken.None);
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             // Logging is a best-effort auxiliary operation and must not hide the visible recovery notice.
         }
