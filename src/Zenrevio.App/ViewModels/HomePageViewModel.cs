@@ -173,7 +173,7 @@ public sealed class HomePageViewModel : PageViewModel
         ? string.Format(Localization["StartupSummaryFormat"], startupEntryCount)
         : Localization["NotAnalyzed"];
 
-    // Live readings from the hardware sensor layer (H.2). Null until the monitor's first
+    // Live readings from the hardware sensor layer. Null until the monitor's first
     // sample arrives; the gauges simply stay blank rather than jumping to 0 or showing junk.
     public double? CpuUsage
     {
@@ -311,7 +311,7 @@ public sealed class HomePageViewModel : PageViewModel
 
     /// <summary>
     /// The rolling CPU history the small line graph draws — the latest LiveHistoryLength
-    /// samples, oldest first. Empty until H.2's monitor has produced its first reading.
+    /// samples, oldest first. Empty until the monitor has produced its first reading.
     /// </summary>
     public IReadOnlyList<double> CpuLiveValues
     {
@@ -326,7 +326,7 @@ public sealed class HomePageViewModel : PageViewModel
     }
 
     /// <summary>
-    /// The past hour from the on-disk health history (B.2). Kept independent of whether
+    /// The past hour from the on-disk health history. Kept independent of whether
     /// this session has produced samples, so the graphs have context the moment the page
     /// opens instead of starting empty every time.
     /// </summary>
@@ -351,7 +351,7 @@ public sealed class HomePageViewModel : PageViewModel
     public bool HasHourData => HourCpuValues.Count >= 2;
 
     /// <summary>
-    /// The last completed game session (C.1/B.2). Empty until one has ended and Zenrevio
+    /// The last completed game session. Empty until one has ended and Zenrevio
     /// was running alongside it — there is no generic "last played" view behind this,
     /// only windows that demonstrably covered a game.
     /// </summary>
@@ -574,7 +574,7 @@ public sealed class HomePageViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Feeds the live system graphs (H.2). The monitor is polled for the whole lifetime of
+    /// Feeds the live system graphs. The monitor is polled for the whole lifetime of
     /// the Home screen — not only while a manual Analyze runs. This is what populates
     /// Performance Activity's CPU/Memory/Disk/Network gauges and the rolling graphs.
     /// </summary>
