@@ -22,7 +22,7 @@ public sealed class GamesPageViewModel : PageViewModel
     private readonly AppState state;
     private readonly NotificationCenter notifications;
     private IReadOnlyList<GameInfo> scannedGames = [];
-    private IReadOnlyList<(string, TimeSpan)> playTimes = [];
+    private IReadOnlyList<(string ProcessName, TimeSpan Total)> playTimes = [];
     private IReadOnlyList<PowerPlanInfo> powerPlans = [];
     private bool isBusy;
     private bool hasLoaded;
@@ -130,7 +130,7 @@ public sealed class GamesPageViewModel : PageViewModel
         foreach (var game in scannedGames.OrderBy(game => game.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             var processName = GameProcessName.Normalize(game.ProcessName);
-            var played = playTimes.Where(total => total.Item1 == processName).Sum(total => total.Item2.Ticks);
+            var played = playTimes.Where(total => total.ProcessName == processName).Sum(total => total.Total.Ticks);
             Games.Add(new GameItem(game, played == 0 ? "—" : FormatDuration(TimeSpan.FromTicks(played))));
         }
 

@@ -673,16 +673,16 @@ public sealed class HomePageViewModel : PageViewModel
                 LastGameCpuValues = [.. stats.Select(sample => sample.Cpu)];
             }
 
-            var longest = totals.Count != 0 ? totals[0].Item2.TotalMinutes : 0;
+            var longest = totals.Count != 0 ? totals[0].Total.TotalMinutes : 0;
             WeeklyGames = [.. totals.Take(4).Select(item => new WeeklyGameItem(
-                GameName(item.Item1),
-                FormatDuration(item.Item2),
-                longest <= 0 ? 0 : 100 * item.Item2.TotalMinutes / longest))];
+                GameName(item.ProcessName),
+                FormatDuration(item.Total),
+                longest <= 0 ? 0 : 100 * item.Total.TotalMinutes / longest))];
             WeeklyTotalText = totals.Count == 0
                 ? string.Empty
                 : string.Format(
                     Localization["HomeWeeklyTotalFormat"],
-                    FormatDuration(TimeSpan.FromTicks(totals.Sum(item => item.Item2.Ticks))));
+                    FormatDuration(TimeSpan.FromTicks(totals.Sum(item => item.Total.Ticks))));
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or InvalidOperationException)
