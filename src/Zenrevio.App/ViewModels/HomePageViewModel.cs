@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Windows.Input;
 using System.Threading;
 using System.Threading.Tasks;
 using Zenrevio.App.Services;
@@ -138,7 +137,7 @@ public sealed class HomePageViewModel : PageViewModel
         RefreshSponsoredContent();
     }
 
-    public ICommand AnalyzeSystemCommand { get; }
+    public AsyncRelayCommand AnalyzeSystemCommand { get; }
     public RelayCommand CancelAnalysisCommand { get; }
     public RelayCommand OpenSponsorCommand { get; }
     public RelayCommand OpenFullVersionCommand { get; }
@@ -477,7 +476,7 @@ public sealed class HomePageViewModel : PageViewModel
         {
             if (SetProperty(ref isOperationRunning, value))
             {
-                ((AsyncRelayCommand)AnalyzeSystemCommand).NotifyCanExecuteChanged();
+                AnalyzeSystemCommand.NotifyCanExecuteChanged();
                 CancelAnalysisCommand.NotifyCanExecuteChanged();
                 OnPropertyChanged(nameof(IsOperationIdle));
             }
