@@ -324,10 +324,10 @@ public sealed class OptimizationPageViewModel : ModulePageViewModel
             .Select(entry =>
             {
                 var (item, (adviceLevel, adviceKey)) = entry;
-                var state = string.IsNullOrWhiteSpace(item.Description)
+                var summary = string.IsNullOrWhiteSpace(item.Description)
                     ? item.Name + " · " + item.StartMode
                     : item.Description + " · " + item.StartMode;
-                var detail = adviceKey is null ? state : Text(adviceKey) + " · " + state;
+                var detail = adviceKey is null ? summary : Text(adviceKey) + " · " + summary;
                 return new ModuleItemViewModel(
                     Id: item.Name,
                     Title: item.DisplayName,
