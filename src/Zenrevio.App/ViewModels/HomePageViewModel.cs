@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Windows.Input;
 using System.Threading;
 using System.Threading.Tasks;
 using Zenrevio.App.Services;
@@ -138,7 +137,7 @@ public sealed class HomePageViewModel : PageViewModel
         RefreshSponsoredContent();
     }
 
-    public ICommand AnalyzeSystemCommand { get; }
+    public AsyncRelayCommand AnalyzeSystemCommand { get; }
     public RelayCommand CancelAnalysisCommand { get; }
     public RelayCommand OpenSponsorCommand { get; }
     public RelayCommand OpenFullVersionCommand { get; }
@@ -173,7 +172,7 @@ public sealed class HomePageViewModel : PageViewModel
         ? string.Format(Localization["StartupSummaryFormat"], startupEntryCount)
         : Localization["NotAnalyzed"];
 
-    // Live readings from the hardware sensor layer (H.2). Null until the monitor's first
+    // Live readings from the hardware sensor layer. Null until the monitor's first
     // sample arrives; the gauges simply stay blank rather than jumping to 0 or showing junk.
     public double? CpuUsage
     {
@@ -311,7 +310,7 @@ public sealed class HomePageViewModel : PageViewModel
 
     /// <summary>
     /// The rolling CPU history the small line graph draws — the latest LiveHistoryLength
-    /// samples, oldest first. Empty until H.2's monitor has produced its first reading.
+    /// samples, oldest first. Empty until the monitor has produced its first reading.
     /// </summary>
     public IReadOnlyList<double> CpuLiveValues
     {
@@ -326,7 +325,7 @@ public sealed class HomePageViewModel : PageViewModel
     }
 
     /// <summary>
-    /// The past hour from the on-disk health history (B.2). Kept independent of whether
+    /// The past hour from the on-disk health history. Kept independent of whether
     /// this session has produced samples, so the graphs have context the moment the page
     /// opens instead of starting empty every time.
     /// </summary>
@@ -351,7 +350,7 @@ public sealed class HomePageViewModel : PageViewModel
     public bool HasHourData => HourCpuValues.Count >= 2;
 
     /// <summary>
-    /// The last completed game session (C.1/B.2). Empty until one has ended and Zenrevio
+    /// The last completed game session. Empty until one has ended and Zenrevio
     /// was running alongside it — there is no generic "last played" view behind this,
     /// only windows that demonstrably covered a game.
     /// </summary>
@@ -477,7 +476,7 @@ public sealed class HomePageViewModel : PageViewModel
         {
             if (SetProperty(ref isOperationRunning, value))
             {
-                ((AsyncRelayCommand)AnalyzeSystemCommand).NotifyCanExecuteChanged();
+                AnalyzeSystemCommand.NotifyCanExecuteChanged();
                 CancelAnalysisCommand.NotifyCanExecuteChanged();
                 OnPropertyChanged(nameof(IsOperationIdle));
             }
@@ -574,7 +573,7 @@ public sealed class HomePageViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Feeds the live system graphs (H.2). The monitor is polled for the whole lifetime of
+    /// Feeds the live system graphs. The monitor is polled for the whole lifetime of
     /// the Home screen — not only while a manual Analyze runs. This is what populates
     /// Performance Activity's CPU/Memory/Disk/Network gauges and the rolling graphs.
     /// </summary>
@@ -673,16 +672,16 @@ public sealed class HomePageViewModel : PageViewModel
                 LastGameCpuValues = [.. stats.Select(sample => sample.Cpu)];
             }
 
-            var longest = totals.Count != 0 ? totals[0].Item2.TotalMinutes : 0;
+            var longest = totals.Count != 0 ? totals[0].Total.TotalMinutes : 0;
             WeeklyGames = [.. totals.Take(4).Select(item => new WeeklyGameItem(
-                GameName(item.Item1),
-                FormatDuration(item.Item2),
-                longest <= 0 ? 0 : 100 * item.Item2.TotalMinutes / longest))];
+                GameName(item.ProcessName),
+                FormatDuration(item.Total),
+                longest <= 0 ? 0 : 100 * item.Total.TotalMinutes / longest))];
             WeeklyTotalText = totals.Count == 0
                 ? string.Empty
                 : string.Format(
                     Localization["HomeWeeklyTotalFormat"],
-                    FormatDuration(TimeSpan.FromTicks(totals.Sum(item => item.Item2.Ticks))));
+                    FormatDuration(TimeSpan.FromTicks(totals.Sum(item => item.Total.Ticks))));
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or InvalidOperationException)
