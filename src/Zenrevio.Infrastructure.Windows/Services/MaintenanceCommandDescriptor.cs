@@ -1,0 +1,3 @@
+namespace Zenrevio.Infrastructure.Windows.Services;
+
+public sealed record MaintenanceCommandDescriptor(string ExecutableName, IReadOnlyList<string> Arguments);
