@@ -9,12 +9,6 @@ using Zenrevio.Domain.Policies;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
 
-public enum PowerReportKind
-{
-    Battery,
-    Energy
-}
-
 /// <summary>
 /// The Repair page's operations: Windows pages and tools that it opens, user-level cleanups it runs itself,
 /// and the allowlisted system commands of <see cref="MaintenanceCommandPolicy"/> and the restore point, which run

@@ -1,0 +1,7 @@
+namespace Zenrevio.Infrastructure.Windows.Services;
+
+public enum PowerReportKind
+{
+    Battery,
+    Energy
+}
