@@ -2,6 +2,7 @@ namespace Zenrevio.Infrastructure.Windows.Services;
 
 using System.Security.Cryptography;
 using Zenrevio.Domain.Models;
+using Zenrevio.Domain.Policies;
 
 /// <summary>
 /// Imports Windows-owned hardware identifiers without copying driver packages.
@@ -54,7 +55,7 @@ public static class WindowsInfHardwareIdImporter
                 identifier[..identifier.IndexOf('\\')],
                 string.Empty,
                 snapshotUtc.ToUniversalTime(),
-                19_044,
+                WindowsSupportPolicy.MinimumBuild,
                 null,
                 "x64",
                 CreateMicrosoftCatalogUri(identifier),

@@ -349,7 +349,7 @@ public sealed class WindowsOptimizationService : IOptimizationService
         return new ServiceActionResult(failed == 0, failed == 0 ? "optimization-restored" : "optimization-restore-partial", false, ids.Length - failed, failed);
     }
     private bool IsSupported(CatalogItem item) =>
-        (windowsBuild >= 22000 || !Windows11OnlyIds.Contains(item.Id))
+        (windowsBuild >= WindowsSupportPolicy.Windows11MinimumBuild || !Windows11OnlyIds.Contains(item.Id))
         && (canChangeMachine || !item.Targets.Any(target => MachineKeys.Contains(target.Key) || AdminOnlyUserKeys.Contains(target.Key)));
     private static bool NeedsRestart(IEnumerable<CatalogItem> items) =>
         items.Any(item => RestartRequiredIds.Contains(item.Id));
