@@ -41,7 +41,7 @@ public sealed class WindowsUserDwordStore : IUserDwordStore
         }
         if (name == EmptyDefaultValue)
         {
-            // PR #51 defines absence and present-empty as the same
+            // Absence and present-empty are the same
             // rollback state, so materialize empty instead of null.
             using RegistryKey target = Registry.CurrentUser.CreateSubKey(
                 ResolvePath(key));
@@ -55,9 +55,8 @@ public sealed class WindowsUserDwordStore : IUserDwordStore
     public void Delete(string key, string name)
     {
         if (key == ScheduledTaskKey)
-            // DisableTask only creates PostPack state when the task
-            // was present and enabled, so its absent case never wrote
-            // a scheduler value PostRollback could restore.
+            // Write changes only a task that is present, so the
+            // absent case never wrote a scheduler value to restore.
             return;
         if (name == EmptyDefaultValue)
         {
@@ -100,7 +99,7 @@ public sealed class WindowsUserDwordStore : IUserDwordStore
         }
         // Only absent Task Scheduler objects are treated as an already
         // clean state. Elevation, service, and filesystem failures remain
-        // real celle errors through the post-rollback baseline pass.
+        // real errors.
         catch (Exception error) when (
             error is COMException or FileNotFoundException or
             DirectoryNotFoundException)
