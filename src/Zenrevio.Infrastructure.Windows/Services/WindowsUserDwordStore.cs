@@ -25,8 +25,8 @@ public sealed class WindowsUserDwordStore : IUserDwordStore
                 ? 1
                 : null;
         }
-        using RegistryKey? value = Open(key);
-        return value?.GetValue(name) is int current
+        using RegistryKey? subKey = Open(key);
+        return subKey?.GetValue(name) is int current
             ? current
             : null;
     }
