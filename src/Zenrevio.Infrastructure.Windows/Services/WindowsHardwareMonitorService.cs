@@ -43,10 +43,10 @@ public sealed class WindowsHardwareMonitorService : IHardwareMonitorService
         {
             [UptimeSeconds] = Environment.TickCount64 / 1000d
         };
-        var busy = (current.Kernel - previous.Kernel) + (current.User - previous.User);
-        if (busy > 0)
+        var total = (current.Kernel - previous.Kernel) + (current.User - previous.User);
+        if (total > 0)
         {
-            metrics[CpuUsedPercent] = Math.Clamp(100d * (busy - (current.Idle - previous.Idle)) / busy, 0, 100);
+            metrics[CpuUsedPercent] = Math.Clamp(100d * (total - (current.Idle - previous.Idle)) / total, 0, 100);
         }
 
         var seconds = Stopwatch.GetElapsedTime(previous.Timestamp, current.Timestamp).TotalSeconds;
