@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Zenrevio.Infrastructure.Windows.Services;
 
 public interface ISetupAccessTokenProvider

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace Zenrevio.Infrastructure.Windows.Services;
 
 public interface IUserDwordStore
