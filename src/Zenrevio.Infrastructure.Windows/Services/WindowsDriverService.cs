@@ -135,20 +135,20 @@ public sealed class WindowsDriverService : IDriverService
 			return new(false, "store-edition-restricted");
 		}
 
-		var executable_path = Environment.ProcessPath;
-		if (string.IsNullOrWhiteSpace(executable_path) || !File.Exists(executable_path))
+		var executablePath = Environment.ProcessPath;
+		if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
 		{
 			return new(false, "driver-update-host-missing");
 		}
 
 		try
 		{
-			var startInfo = new ProcessStartInfo(executable_path)
+			var startInfo = new ProcessStartInfo(executablePath)
 			{
 				UseShellExecute = true,
 				Verb = "runas",
 			};
-			startInfo.ArgumentList.Add("--install-driver-updates");
+			startInfo.ArgumentList.Add(WindowsDriverUpdateClient.Flag);
 			foreach (var deviceId in deviceIds.Where(id => !string.IsNullOrWhiteSpace(id)))
 			{
 				if (!WindowsDriverUpdateClient.IsValidHardwareId(deviceId))
@@ -219,30 +219,26 @@ public sealed class WindowsDriverService : IDriverService
 
 				// Les pilotes dont l'installation a échoué peuvent être regroupés avec un pilote
 				// actif du même nom. Nous conservons donc tous les identifiants réellement manquants.
-				var missing_ids = group
+				var missingIds = group
 					.Where(candidate => candidate.ProblemCode == 28)
 					.SelectMany(candidate => candidate.HardwareIds ?? Array.Empty<string>())
 					.Where(static value => !string.IsNullOrWhiteSpace(value))
 					.Select(static value => value.Trim())
 					.Distinct(StringComparer.OrdinalIgnoreCase)
 					.ToArray();
-				return selected with { HardwareIds = missing_ids };
+				return selected with { HardwareIds = missingIds };
 			})
 			.Select(candidate =>
 			{
-				string? name = candidate.Name;
 				string? version = NormalizeOptional(candidate.Version);
 				string? provider = NormalizeOptional(candidate.Provider);
-				bool needs_reinstall = candidate.ProblemCode == 28;
-				int? problem_code = candidate.ProblemCode;
-				var hardware_ids = candidate.HardwareIds?
+				var hardwareIds = candidate.HardwareIds?
 					.Select(NormalizeOptional)
 					.Where(static value => value is not null)
 					.Select(static value => value!)
 					.Distinct(StringComparer.OrdinalIgnoreCase)
 					.ToArray();
-				var device_id = candidate.DeviceId;
-				return new DriverInfo(device_id, name, version, null, provider, needs_reinstall, problem_code, hardware_ids);
+				return new DriverInfo(candidate.DeviceId, candidate.Name, version, null, provider, candidate.ProblemCode == 28, candidate.ProblemCode, hardwareIds);
 			})
 			.OrderBy(driver => driver.Name, StringComparer.CurrentCultureIgnoreCase)
 			.ToArray();
