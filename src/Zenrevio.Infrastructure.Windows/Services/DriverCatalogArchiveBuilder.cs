@@ -47,7 +47,7 @@ public static class DriverCatalogArchiveBuilder
             await brotli.WriteAsync(database, cancellationToken);
         }
         var compressed = output.ToArray();
-        var unsigned = new DriverCatalogManifest(1, catalogVersion, DateTimeOffset.UtcNow,
+        var unsigned = new DriverCatalogManifest(DriverCatalogArchivePolicy.SupportedSchemaVersion, catalogVersion, DateTimeOffset.UtcNow,
             minimumAppVersion, mappingArray.Length, compressed.LongLength,
             Convert.ToHexString(SHA256.HashData(compressed)),
             Convert.ToHexString(SHA256.HashData(database)),

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Zenrevio.Domain.Models;
+using Zenrevio.Domain.Policies;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
 
@@ -40,7 +41,7 @@ public static class HardwareIdCatalogImporter
             var entry = orderedEntries[index];
             var packageId = CreatePackageId(entry.HardwareId);
             packages[index] = new DriverCatalogPackage(packageId, entry.Manufacturer, entry.DeviceClass,
-                string.Empty, snapshotUtc.ToUniversalTime(), 19044, null, "x64",
+                string.Empty, snapshotUtc.ToUniversalTime(), WindowsSupportPolicy.MinimumBuild, null, "x64",
                 CreateMicrosoftCatalogUri(entry.HardwareId), string.Empty, 0L, string.Empty,
                 DriverCatalogSourceKind.HardwareIdReference, DriverCatalogReleaseState.Unknown,
                 false, false, Array.Empty<string>(), false);

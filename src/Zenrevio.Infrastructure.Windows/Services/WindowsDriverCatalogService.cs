@@ -102,7 +102,7 @@ public sealed class WindowsDriverCatalogService : IDriverCatalogService
                 .SendAsync(archiveRequest, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
             archiveResponse.EnsureSuccessStatusCode();
-            var archive = await ReadLimitedAsync(archiveResponse.Content, 64 * 1024 * 1024, cancellationToken)
+            var archive = await ReadLimitedAsync(archiveResponse.Content, DriverCatalogArchivePolicy.MaximumCompressedBytes, cancellationToken)
                 .ConfigureAwait(false);
             await store.ActivateAsync(manifest, archive, cancellationToken).ConfigureAwait(false);
             return new(true, "catalog-updated", false, manifest.EntryCount);
