@@ -84,8 +84,8 @@ public static class HardwareIdCatalogImporter
             {
                 vendorId = parsedVendorId; vendorName = parsedVendorName; continue;
             }
-            if (vendorId is not null && vendorName is not null && TryParseIndentedIds(line, tabs: 1, idCount: 1, out var interfaces))
-                Add(entries, $@"USB\VID_{vendorId}&PID_{interfaces[0]}", vendorName, "USB");
+            if (vendorId is not null && vendorName is not null && TryParseIndentedIds(line, tabs: 1, idCount: 1, out var products))
+                Add(entries, $@"USB\VID_{vendorId}&PID_{products[0]}", vendorName, "USB");
         }
     }
 

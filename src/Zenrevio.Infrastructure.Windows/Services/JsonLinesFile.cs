@@ -46,8 +46,8 @@ internal sealed class JsonLinesFile<T>(string path, int capacity) where T : clas
             {
                 try
                 {
-                    var sample = JsonSerializer.Deserialize<T>(line);
-                    if (sample is not null) result.Add(sample);
+                    var item = JsonSerializer.Deserialize<T>(line);
+                    if (item is not null) result.Add(item);
                 }
                 catch (JsonException)
                 {

@@ -40,13 +40,13 @@ public static class NvmlSensorReader
             return Array.Empty<HardwareSensorReading>();
         }
 
-        string system32 = Environment.GetFolderPath(
+        string windows = Environment.GetFolderPath(
             Environment.SpecialFolder.Windows);
         string programFiles = Environment.GetFolderPath(
             Environment.SpecialFolder.ProgramFiles);
         string[] candidates =
         {
-            Path.Combine(system32, "System32", "nvml.dll"),
+            Path.Combine(windows, "System32", "nvml.dll"),
             Path.Combine(programFiles, "NVIDIA Corporation", "NVSMI", "nvml.dll"),
         };
 
@@ -144,9 +144,9 @@ public static class NvmlSensorReader
         GetTemperature? getTemperature = Export<GetTemperature>(
             library, "nvmlDeviceGetTemperature");
         if (getTemperature is not null &&
-            getTemperature(device, 0, out uint cpuTemperature) == Success)
+            getTemperature(device, 0, out uint gpuTemperature) == Success)
         {
-            temperature = cpuTemperature;
+            temperature = gpuTemperature;
         }
 
         uint? load = null;

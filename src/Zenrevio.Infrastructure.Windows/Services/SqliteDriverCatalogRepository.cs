@@ -312,14 +312,14 @@ public sealed class SqliteDriverCatalogRepository : IAsyncDisposable
 		IEnumerable<string> packageIds,
 		CancellationToken cancellationToken)
 	{
-		var names = packageIds.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+		var ids = packageIds.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 		await using var command = connection.CreateCommand();
-		var parameters = new string[names.Length];
-		for (var index = 0; index < names.Length; index++)
+		var parameters = new string[ids.Length];
+		for (var index = 0; index < ids.Length; index++)
 		{
 			var parameter = $"$package{index}";
 			parameters[index] = parameter;
-			_ = command.Parameters.AddWithValue(parameter, names[index]);
+			_ = command.Parameters.AddWithValue(parameter, ids[index]);
 		}
 
 		command.CommandText = $"""
