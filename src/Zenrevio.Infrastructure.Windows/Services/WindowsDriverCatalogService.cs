@@ -3,7 +3,6 @@ namespace Zenrevio.Infrastructure.Windows.Services;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Zenrevio.Application.Contracts;
 using Zenrevio.Domain.Models;

@@ -1,11 +1,7 @@
-using System.Collections.Concurrent;
-using System.Collections.Frozen;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
 using Zenrevio.Application.Contracts;
 using Zenrevio.Domain.Models;
-using Win32 = Microsoft.Win32;
 
 namespace Zenrevio.Infrastructure.Windows.Services;
 
