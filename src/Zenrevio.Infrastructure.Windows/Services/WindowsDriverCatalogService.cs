@@ -3,7 +3,6 @@ namespace Zenrevio.Infrastructure.Windows.Services;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Zenrevio.Application.Contracts;
 using Zenrevio.Domain.Models;
@@ -102,7 +101,7 @@ public sealed class WindowsDriverCatalogService : IDriverCatalogService
                 .SendAsync(archiveRequest, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
             archiveResponse.EnsureSuccessStatusCode();
-            var archive = await ReadLimitedAsync(archiveResponse.Content, 64 * 1024 * 1024, cancellationToken)
+            var archive = await ReadLimitedAsync(archiveResponse.Content, DriverCatalogArchivePolicy.MaximumCompressedBytes, cancellationToken)
                 .ConfigureAwait(false);
             await store.ActivateAsync(manifest, archive, cancellationToken).ConfigureAwait(false);
             return new(true, "catalog-updated", false, manifest.EntryCount);
