@@ -1,16 +1,16 @@
 namespace Zenrevio.Domain.Models;
 
-/// <summary>Anak langsung folder: ukuran total subtree-nya, atau file itu sendiri.</summary>
-/// <param name="Name">Nama folder/file.</param>
-/// <param name="FullPath">Path penuh.</param>
-/// <param name="IsDirectory">true bila folder.</param>
-/// <param name="Bytes">Ukuran total subtree (folder) atau file.</param>
-/// <param name="FileCount">Jumlah file di subtree.</param>
+/// <summary>A direct child of a folder: the total size of its subtree, or the file itself.</summary>
+/// <param name="Name">Folder or file name.</param>
+/// <param name="FullPath">Full path.</param>
+/// <param name="IsDirectory">true for a folder.</param>
+/// <param name="Bytes">Total size of the subtree (folder) or of the file.</param>
+/// <param name="FileCount">Number of files in the subtree.</param>
 public sealed record DiskUsageEntry(string Name, string FullPath, bool IsDirectory, long Bytes, long FileCount);
 
 /// <summary>
-/// Hasil analisis satu folder: <see cref="Children"/> (ukuran total tiap anak langsung)
-/// + <see cref="LargestFiles"/> (file terbesar).
+/// The analysis of one folder: <see cref="Children"/> (the total size of each direct child)
+/// + <see cref="LargestFiles"/> (the largest files).
 /// </summary>
 public sealed record DiskUsageResult(
     string Path,

@@ -1,4 +1,4 @@
 namespace Zenrevio.Domain.Models;
 
-/// <summary>Satu entri game terdeteksi beserta metadatanya.</summary>
+/// <summary>One detected game with its metadata.</summary>
 public sealed record GameInfo(string Id, string Name, string Launcher, string InstallPath, string ProcessName);

@@ -1,4 +1,4 @@
 namespace Zenrevio.Domain.Models;
 
-/// <summary>Hasil satu cek pada PC Health.</summary>
+/// <summary>The result of one PC Health check.</summary>
 public sealed record SecurityCheck(string Id, SecurityState State, int Weight, string? Detail = null);

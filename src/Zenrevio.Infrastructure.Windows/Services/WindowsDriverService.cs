@@ -23,7 +23,7 @@ public sealed record HardwareDriverCandidate(
 [SupportedOSPlatform("windows")]
 public sealed class WindowsDriverService : IDriverService
 {
-	// Bus énumérant des périphériques matériels.
+	// Buses that enumerate hardware devices.
 	private static readonly string[] HardwareBuses =
 	[
 		"PCI", "USB", "HID", "ACPI", "HDAUDIO", "DISPLAY", "BTH", "BTHENUM",
@@ -31,7 +31,7 @@ public sealed class WindowsDriverService : IDriverService
 		"PRINTENUM", "USBPRINT", "UEFI"
 	];
 
-	// Classes Microsoft conservées : affichage, réseau, multimédia, caméra, stockage, firmware, moniteurs.
+	// Microsoft classes kept: display, network, multimedia, camera, storage, firmware, monitors.
 	private static readonly HashSet<string> PrimaryMicrosoftClasses = new(StringComparer.OrdinalIgnoreCase)
 	{
 		"Display", "Net", "MEDIA", "Camera", "Image", "DiskDrive", "HDC", "SCSIAdapter", "Firmware", "Monitor"
@@ -203,9 +203,9 @@ public sealed class WindowsDriverService : IDriverService
 
 	public static IReadOnlyList<DriverInfo> SelectHardwareDrivers(IEnumerable<HardwareDriverCandidate> candidates)
 	{
-		// Certains périphériques ACPI déclarent plusieurs entrées de registre avec le même nom.
-		// Conserver uniquement le premier rendait ces doublons indiscernables alors que seul
-		// l'un d'eux peut correspondre au périphérique ayant la coche jaune.
+		// Some ACPI devices declare several registry entries with the same name.
+		// Keeping only the first made these duplicates indistinguishable, while only
+		// one of them may be the device with the yellow mark.
 		return candidates
 			.Where(IsRelevantHardwareDriver)
 			.GroupBy(candidate => candidate.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -217,8 +217,8 @@ public sealed class WindowsDriverService : IDriverService
 					return selected;
 				}
 
-				// Les pilotes dont l'installation a échoué peuvent être regroupés avec un pilote
-				// actif du même nom. Nous conservons donc tous les identifiants réellement manquants.
+				// Drivers whose installation failed may be grouped with an active driver
+				// of the same name, so every identifier that is really missing is kept.
 				var missingIds = group
 					.Where(candidate => candidate.ProblemCode == 28)
 					.SelectMany(candidate => candidate.HardwareIds ?? Array.Empty<string>())
@@ -251,10 +251,10 @@ public sealed class WindowsDriverService : IDriverService
 			return false;
 		}
 
-		// Les périphériques énumérés par Bluetooth doivent utiliser leur pilote matériel noyau
-		// (USB, ACPI, PCI...). Les pilotes profils/services/récepteurs Bluetooth, y compris
-		// ceux étiquetés comme provenant de l'OEM ou ayant une classe spécifique, passent par
-		// Windows Update et relèvent d'un tout autre cycle de rafraîchissement de pilote.
+		// Devices enumerated by Bluetooth must use their kernel hardware driver
+		// (USB, ACPI, PCI...). Bluetooth profile/service/receiver drivers, including
+		// those labelled as coming from the OEM or having a specific class, go through
+		// Windows Update and belong to an entirely different driver refresh cycle.
 		if (candidate.DeviceId.StartsWith("BTH\\", StringComparison.OrdinalIgnoreCase) ||
 			candidate.DeviceId.StartsWith("BTHENUM\\", StringComparison.OrdinalIgnoreCase))
 		{
@@ -266,9 +266,9 @@ public sealed class WindowsDriverService : IDriverService
 			return true;
 		}
 
-		// Seuls les composants natifs Microsoft doivent quitter Zenrevio. Les pilotes tiers,
-		// dont le fournisseur n'est pas Microsoft, restent visibles même si beaucoup d'entre
-		// eux utilisent des classes standard comme Net, SCSIAdapter, DiskDrive ou System.
+		// Only native Microsoft components must leave Zenrevio. Third-party drivers,
+		// whose provider is not Microsoft, stay visible even though many of
+		// them use standard classes such as Net, SCSIAdapter, DiskDrive or System.
 		if (!string.IsNullOrWhiteSpace(candidate.Provider) &&
 			!candidate.Provider.Contains("Microsoft", StringComparison.OrdinalIgnoreCase))
 		{
@@ -280,10 +280,10 @@ public sealed class WindowsDriverService : IDriverService
 			return true;
 		}
 
-		// Les pilotes Bluetooth distribués via Windows Update sont souvent fournis par
-		// le fabricant des adaptateurs USB (Mediatek, Realtek, etc.). Les identifiants
-		// physiques USB/PCI représentent la carte Bluetooth, tandis que les numéros
-		// HCI périssables ou les liaisons InBox doivent rester exclus.
+		// Bluetooth drivers distributed through Windows Update often come from
+		// the maker of the USB adapters (Mediatek, Realtek, etc.). The physical USB/PCI
+		// identifiers stand for the Bluetooth card, while the perishable HCI
+		// numbers or InBox bindings must stay excluded.
 		return string.Equals(candidate.DeviceClass, "Bluetooth", StringComparison.OrdinalIgnoreCase) &&
 			(candidate.DeviceId.StartsWith("USB\\", StringComparison.OrdinalIgnoreCase) ||
 			candidate.DeviceId.StartsWith("PCI\\", StringComparison.OrdinalIgnoreCase));
@@ -369,8 +369,8 @@ public sealed class WindowsDriverService : IDriverService
 			return name;
 		}
 
-		// Windows n'expose pas la description INF des pilotes absents. Le type matériel
-		// devient alors le libellé le plus fiable et évite d'afficher un chemin registre.
+		// Windows does not expose the INF description of absent drivers. The hardware type
+		// then becomes the most reliable label and avoids showing a registry path.
 		return physicalDeviceId;
 	}
 
