@@ -55,8 +55,8 @@ public sealed class WindowsUserDwordStore : IUserDwordStore
     public void Delete(string key, string name)
     {
         if (key == ScheduledTaskKey)
-            // Write changes only a task that is present, so the
-            // absent case never wrote a scheduler value to restore.
+            // Write changes a task only when it is present, so an
+            // absent task never left a scheduler value to restore.
             return;
         if (name == EmptyDefaultValue)
         {
