@@ -1,6 +1,6 @@
 namespace Zenrevio.Infrastructure.Windows.Services;
 
-public static partial class StorePackageIconPolicy
+public static class StorePackageIconPolicy
 {
     public static string? SelectOfficialIconPath(string? iconPath, string? packageInstallPath, string windowsDirectory)
     {
