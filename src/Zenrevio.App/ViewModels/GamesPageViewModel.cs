@@ -130,7 +130,7 @@ public sealed class GamesPageViewModel : PageViewModel
         foreach (var game in scannedGames.OrderBy(game => game.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             var processName = GameProcessName.Normalize(game.ProcessName);
-            var played = playTimes.Where(total => total.ProcessName == processName).Sum(total => total.Total.Ticks);
+            var played = playTimes.Where(entry => entry.ProcessName == processName).Sum(entry => entry.Total.Ticks);
             Games.Add(new GameItem(game, played == 0 ? "—" : FormatDuration(TimeSpan.FromTicks(played))));
         }
 
