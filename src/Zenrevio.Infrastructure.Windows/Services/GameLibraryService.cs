@@ -38,7 +38,17 @@ public sealed partial class GameLibraryService : IGameLibraryService
         if (!Directory.Exists(steamApps)) yield break;
         foreach (var manifest in Directory.EnumerateFiles(steamApps, "appmanifest_*.acf"))
         {
-            var values = VdfPair().Matches(File.ReadAllText(manifest))
+            string text;
+            try
+            {
+                text = File.ReadAllText(manifest);
+            }
+            catch (IOException)
+            {
+                continue; // a manifest being rewritten by Steam
+            }
+
+            var values = VdfPair().Matches(text)
                 .GroupBy(match => match.Groups[1].Value.ToLowerInvariant())
                 .ToDictionary(group => group.Key, group => group.First().Groups[2].Value);
             if (!values.TryGetValue("appid", out var appId) || !values.TryGetValue("installdir", out var installDir)) continue;

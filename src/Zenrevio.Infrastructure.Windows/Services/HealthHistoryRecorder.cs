@@ -44,8 +44,15 @@ public sealed class HealthHistoryRecorder
                     continue;
                 }
 
-                store.Append(new HealthSample(now, cpu, memory, disk));
-                lastSample = now;
+                try
+                {
+                    store.Append(new HealthSample(now, cpu, memory, disk));
+                    lastSample = now;
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    // A briefly locked history file loses this sample only; the next one is tried again.
+                }
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)

@@ -38,6 +38,7 @@ public sealed class SqliteDriverCatalogRepository : IAsyncDisposable
 		CREATE INDEX idx_mappings_hardware_id ON mappings(hardware_id, is_compatible);
 		""";
 
+	private static readonly object ProviderGate = new();
 	private static int providerInitialized;
 	private readonly string databasePath;
 
@@ -199,9 +200,13 @@ public sealed class SqliteDriverCatalogRepository : IAsyncDisposable
 
 	private static void EnsureProvider()
 	{
-		if (Interlocked.Exchange(ref providerInitialized, 1) == 0)
+		lock (ProviderGate)
 		{
-			SQLitePCL.Batteries_V2.Init();
+			if (providerInitialized == 0)
+			{
+				SQLitePCL.Batteries_V2.Init();
+				providerInitialized = 1;
+			}
 		}
 	}
 

@@ -73,8 +73,8 @@ public sealed class WindowsCleanupService : ICleanupService
                 try
                 {
                     var candidate = candidates[index];
-                    if (!IsCandidatePathSafe(candidate.File.FullName, candidate.Root)) { skipped++; continue; }
-                    candidate.File.Delete(); deleted++;
+                    if (!IsCandidatePathSafe(candidate.File.FullName, candidate.Root)) { skipped++; }
+                    else { candidate.File.Delete(); deleted++; }
                 }
                 catch (IOException) { skipped++; }
                 catch (UnauthorizedAccessException) { skipped++; }
@@ -100,14 +100,14 @@ public sealed class WindowsCleanupService : ICleanupService
             try
             {
                 // Removal starts at the deepest path so trees are removed bottom-up without recursive deletion.
+                // Ages are read before any removal, as removing a child gives its parent a new write time.
                 foreach (var path in Directory.EnumerateDirectories(rootPath, "*", SearchOption.AllDirectories)
+                    .Where(path => Directory.GetLastWriteTimeUtc(path) < threshold && Directory.GetCreationTimeUtc(path) < threshold)
                     .OrderByDescending(static path => path.Length).ToList())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     var directory = new DirectoryInfo(path);
                     if ((directory.Attributes & FileAttributes.ReparsePoint) != 0 ||
-                        directory.LastWriteTimeUtc >= threshold ||
-                        directory.CreationTimeUtc >= threshold ||
                         !IsCandidatePathSafe(Path.Combine(path, "x"), rootPath) ||
                         directory.EnumerateFileSystemInfos().Any())
                     {

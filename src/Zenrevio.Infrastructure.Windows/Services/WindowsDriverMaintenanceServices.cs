@@ -59,8 +59,9 @@ public sealed class WindowsNvidiaDriverUpdateService : INvidiaDriverUpdateServic
         cancellationToken.ThrowIfCancellationRequested();
         try
         {
+            // The shell gives no process when a running browser takes the address; a failed open throws.
             using var process = Process.Start(new ProcessStartInfo(VendorDriverSearchPolicy.CreateNvidiaSearchUri(graphicsModel).AbsoluteUri) { UseShellExecute = true });
-            return Task.FromResult(new ServiceActionResult(process is not null, process is null ? "nvidia-updater-open-failed" : "nvidia-official-search-opened"));
+            return Task.FromResult(new ServiceActionResult(true, "nvidia-official-search-opened"));
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
         {
@@ -76,7 +77,7 @@ public sealed class WindowsAmdDriverUpdateService : IAmdDriverUpdateService {
         cancellationToken.ThrowIfCancellationRequested();
         try {
             using var process = Process.Start(new ProcessStartInfo(VendorDriverSearchPolicy.CreateAmdSearchUri(graphicsModel).AbsoluteUri) { UseShellExecute = true });
-            return Task.FromResult(new ServiceActionResult(process is not null, process is null ? "amd-updater-open-failed" : "amd-official-search-opened"));
+            return Task.FromResult(new ServiceActionResult(true, "amd-official-search-opened"));
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or IOException) {
             return Task.FromResult(new ServiceActionResult(false, "amd-updater-open-failed"));

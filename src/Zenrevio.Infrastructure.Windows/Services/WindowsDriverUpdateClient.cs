@@ -150,11 +150,12 @@ public sealed partial class WindowsDriverUpdateClient : IDriverUpdateDiscoverySe
 
             bool restart = result.RebootRequired;
             progress.Report(new OperationProgress(100, "driver.completed"));
-            return succeeded == count
+            // Updates skipped for their licence were selected too, so they count as not installed.
+            return succeeded == count && licenseRequired == 0
                 ? new ServiceActionResult(true, "driver-updates-installed", restart, succeeded, 0)
                 : succeeded == 0
-                    ? new ServiceActionResult(false, "driver-update-failed", restart, 0, count)
-                    : new ServiceActionResult(false, "driver-updates-partial", restart, succeeded, count - succeeded);
+                    ? new ServiceActionResult(false, "driver-update-failed", restart, 0, count + licenseRequired)
+                    : new ServiceActionResult(false, "driver-updates-partial", restart, succeeded, count - succeeded + licenseRequired);
         }, cancellationToken);
     }
 

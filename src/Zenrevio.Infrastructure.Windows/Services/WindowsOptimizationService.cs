@@ -326,10 +326,10 @@ public sealed class WindowsOptimizationService : IOptimizationService
     public async Task<ServiceActionResult> UndoAllBackedUpAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var ids = Catalog.Where(item => (IsSupported(item) && store.Read("backup", CompletionName(item.Id)) == 1)
-            || item.Targets.Select((_, index) => BackupName(item.Id, index)).Any(name => store.Read("backup", name).HasValue))
+        var ids = Catalog.Where(item => item.Targets.Select((_, index) => BackupName(item.Id, index)).Any(name => store.Read("backup", name).HasValue))
             .Select(item => item.Id).ToArray();
         var failed = 0;
+        var restart = false;
         foreach (var id in ids)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -340,13 +340,15 @@ public sealed class WindowsOptimizationService : IOptimizationService
                 {
                     failed++;
                 }
+                restart |= result.RequiresRestart;
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException
+                or System.Runtime.InteropServices.COMException)
             {
                 failed++;
             }
         }
-        return new ServiceActionResult(failed == 0, failed == 0 ? "optimization-restored" : "optimization-restore-partial", false, ids.Length - failed, failed);
+        return new ServiceActionResult(failed == 0, failed == 0 ? "optimization-restored" : "optimization-restore-partial", restart, ids.Length - failed, failed);
     }
     private bool IsSupported(CatalogItem item) =>
         (windowsBuild >= WindowsSupportPolicy.Windows11MinimumBuild || !Windows11OnlyIds.Contains(item.Id))

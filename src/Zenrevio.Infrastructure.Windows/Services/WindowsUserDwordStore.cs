@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 namespace Zenrevio.Infrastructure.Windows.Services;
 [SupportedOSPlatform("windows")]
@@ -101,7 +100,7 @@ public sealed class WindowsUserDwordStore : IUserDwordStore
         // clean state. Elevation, service, and filesystem failures remain
         // real errors.
         catch (Exception error) when (
-            error is COMException or FileNotFoundException or
+            error is FileNotFoundException or
             DirectoryNotFoundException)
         {
             return null;

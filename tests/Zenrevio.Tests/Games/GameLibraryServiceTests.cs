@@ -22,4 +22,18 @@ public sealed class GameLibraryServiceTests
 
         Assert.Equal(new("steam:730", "Counter-Strike 2", "Steam", install, "cs2"), game);
     }
+
+    [Fact]
+    public void AManifestThatSteamHoldsOpenIsSkippedAndTheOthersAreStillRead()
+    {
+        using var folder = new TempFolder();
+        var steamApps = Directory.CreateDirectory(folder.Combine("steamapps")).FullName;
+        File.WriteAllText(Path.Combine(steamApps, "appmanifest_10.acf"), "\"appid\" \"10\"\n\"installdir\" \"Old\"\n");
+        File.WriteAllText(Path.Combine(steamApps, "appmanifest_20.acf"), "\"appid\" \"20\"\n\"installdir\" \"New\"\n");
+        using var rewriting = new FileStream(Path.Combine(steamApps, "appmanifest_10.acf"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
+        var game = Assert.Single(GameLibraryService.ScanSteamLibrary(folder.Path));
+
+        Assert.Equal("steam:20", game.Id);
+    }
 }

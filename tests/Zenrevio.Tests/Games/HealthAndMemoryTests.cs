@@ -30,6 +30,20 @@ public sealed class HealthAndMemoryTests
             store.ReadSince(DateTimeOffset.MinValue));
     }
 
+    [Fact]
+    public async Task RecorderKeepsSamplingAfterAnAppendFails()
+    {
+        using var folder = new TempFolder();
+        // A folder in the history file's place makes the first append fail; it is gone by the next sample.
+        var blocker = Directory.CreateDirectory(folder.Combine("health.jsonl")).FullName;
+        var times = new Queue<Func<DateTimeOffset>>([() => T0, () => { Directory.Delete(blocker); return T0.AddSeconds(61); }]);
+        var store = new HealthHistoryStore(blocker);
+
+        await new HealthHistoryRecorder(new FakeMonitor(Reading(10), Reading(20)), store, () => times.Dequeue()()).RecordAsync(default);
+
+        Assert.Equal([new HealthSample(T0.AddSeconds(61), 20, 50, 70)], store.ReadSince(DateTimeOffset.MinValue));
+    }
+
     [Theory]
     [InlineData(true, 80, false, true)]
     [InlineData(true, 79, false, false)]

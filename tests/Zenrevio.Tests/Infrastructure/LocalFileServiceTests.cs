@@ -35,6 +35,22 @@ public sealed class LocalFileServiceTests
     }
 
     [Fact]
+    public async Task CleanupRemovesAStaleTreeOfEmptyFoldersBottomUp()
+    {
+        using var folder = new TempFolder();
+        var deeper = Directory.CreateDirectory(folder.Combine("old", "deeper")).FullName;
+        Directory.SetLastWriteTimeUtc(deeper, DateTime.UtcNow.AddDays(-3));
+        Directory.SetLastWriteTimeUtc(folder.Combine("old"), DateTime.UtcNow.AddDays(-3));
+        // The folders are just older than the limit; removing "deeper" then gives "old" a fresh write time.
+        var now = DateTimeOffset.UtcNow.AddDays(1);
+        Thread.Sleep(50);
+
+        await new WindowsCleanupService([folder.Path], () => now).ApplyAsync(["user-temp"], new Progress<OperationProgress>(), CancellationToken.None);
+
+        Assert.Empty(Directory.EnumerateFileSystemEntries(folder.Path));
+    }
+
+    [Fact]
     public async Task DiskAnalysisSumsEachChildFolderAndRanksTheLargestFiles()
     {
         using var folder = new TempFolder();

@@ -41,7 +41,8 @@ public sealed class OptimizationAndWinGetTests
         var undoneAll = await service.UndoAllBackedUpAsync(progress, CancellationToken.None);
 
         Assert.Equal((true, "optimization-restored"), (undone.Accepted, undone.StatusCode));
-        Assert.Equal((true, 0), (undoneAll.Accepted, undoneAll.FailedCount));
+        // Only the optimization still backed up is restored again and counted.
+        Assert.Equal((true, 1, 0), (undoneAll.Accepted, undoneAll.SucceededCount, undoneAll.FailedCount));
         // The original value comes back; a value that did not exist before is removed again.
         Assert.Equal(1, store.Read("explorer", "HideFileExt"));
         Assert.Null(store.Read("game-dvr", "AppCaptureEnabled"));
@@ -60,6 +61,17 @@ public sealed class OptimizationAndWinGetTests
         Assert.Equal("invalid-optimization", windows11Only.StatusCode);
         Assert.Equal("invalid-optimization", unknown.StatusCode);
         Assert.Equal((false, "no-backup"), (notApplied.Accepted, notApplied.StatusCode));
+    }
+
+    [Fact]
+    public async Task UndoingAllAsksForARestartWhenARestoredOptimizationNeedsOne()
+    {
+        var service = new WindowsOptimizationService(new MemoryDwordStore(), 22631);
+        await service.ApplyAsync(["enable-gpu-scheduling"], new Progress<OperationProgress>(), CancellationToken.None);
+
+        var undone = await service.UndoAllBackedUpAsync(new Progress<OperationProgress>(), CancellationToken.None);
+
+        Assert.True(undone.RequiresRestart);
     }
 
     private static string Table(string[] header, int[] widths, params string[][] rows)
