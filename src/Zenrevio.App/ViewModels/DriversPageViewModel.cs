@@ -245,9 +245,9 @@ public sealed class DriversPageViewModel : ModulePageViewModel
             return Task.CompletedTask;
         return ExecuteAuxiliaryActionAsync(_ =>
         {
-            var process = Process.Start(new ProcessStartInfo(source.AbsoluteUri) { UseShellExecute = true });
-            return Task.FromResult(new Domain.Models.ServiceActionResult(
-                process is not null, process is null ? "official-source-failed" : "official-source-opened", false, 0, 0));
+            // The shell gives no process when a running browser takes the address; a failed open throws.
+            Process.Start(new ProcessStartInfo(source.AbsoluteUri) { UseShellExecute = true })?.Dispose();
+            return Task.FromResult(new Domain.Models.ServiceActionResult(true, "official-source-opened", false, 0, 0));
         }, "DriverOfficialSourceOpened");
     }
 
@@ -257,9 +257,9 @@ public sealed class DriversPageViewModel : ModulePageViewModel
         if (source is null) return Task.CompletedTask;
         return ExecuteAuxiliaryActionAsync(_ =>
         {
-            var process = Process.Start(new ProcessStartInfo(source.AbsoluteUri) { UseShellExecute = true });
-            return Task.FromResult(new Domain.Models.ServiceActionResult(
-                process is not null, process is null ? "official-source-failed" : "official-source-opened", false, 0, 0));
+            // The shell gives no process when a running browser takes the address; a failed open throws.
+            Process.Start(new ProcessStartInfo(source.AbsoluteUri) { UseShellExecute = true })?.Dispose();
+            return Task.FromResult(new Domain.Models.ServiceActionResult(true, "official-source-opened", false, 0, 0));
         }, "FirmwareSupportOpened");
     }
 

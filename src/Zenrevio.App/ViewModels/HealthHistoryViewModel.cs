@@ -41,8 +41,10 @@ public sealed class HealthHistoryViewModel : ObservableObject
 
     private async Task RefreshAsync()
     {
-        var since = DateTimeOffset.UtcNow.AddHours(-RangeHours);
+        var hours = RangeHours;
+        var since = DateTimeOffset.UtcNow.AddHours(-hours);
         var samples = await Task.Run(() => store.ReadSince(since));
+        if (hours != RangeHours) return; // a newer range was chosen while this one was read
         CpuValues = Reduce(samples, sample => sample.Cpu);
         MemoryValues = Reduce(samples, sample => sample.Memory);
         DiskValues = Reduce(samples, sample => sample.Disk);

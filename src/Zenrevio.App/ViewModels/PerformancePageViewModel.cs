@@ -406,7 +406,7 @@ public sealed class PerformancePageViewModel : PageViewModel
                     NotificationLevel.Warning);
                 return;
             }
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception)
         {

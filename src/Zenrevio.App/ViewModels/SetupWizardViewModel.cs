@@ -317,9 +317,9 @@ public sealed class SetupWizardViewModel : ObservableObject
         cloudProfileRevision = Math.Max(cloudProfileRevision, profile.Revision);
         var optimizations = new HashSet<string>(profile.Selection.OptimizationIds, StringComparer.OrdinalIgnoreCase);
         var applications = new HashSet<string>(profile.Selection.ApplicationIds, StringComparer.OrdinalIgnoreCase);
+        GamingPreset = profile.Selection.GamingPreset;
         foreach (var choice in OptimizationChoices) { choice.IsSelected = optimizations.Contains(choice.Id); }
         foreach (var choice in ApplicationChoices) { choice.IsSelected = applications.Contains(choice.Id); }
-        GamingPreset = profile.Selection.GamingPreset;
     }
 
     private void ChoiceChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
