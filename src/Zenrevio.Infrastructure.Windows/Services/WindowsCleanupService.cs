@@ -101,14 +101,14 @@ public sealed class WindowsCleanupService : ICleanupService
             {
                 // Removal starts at the deepest path so trees are removed bottom-up without recursive deletion.
                 // Ages are read before any removal, as removing a child gives its parent a new write time.
-                foreach (var path in Directory.EnumerateDirectories(rootPath, "*", SearchOption.AllDirectories)
-                    .Where(path => Directory.GetLastWriteTimeUtc(path) < threshold && Directory.GetCreationTimeUtc(path) < threshold)
-                    .OrderByDescending(static path => path.Length).ToList())
+                foreach (var directory in Directory.EnumerateDirectories(rootPath, "*", SearchOption.AllDirectories)
+                    .Select(static path => new DirectoryInfo(path))
+                    .Where(directory => directory.LastWriteTimeUtc < threshold && directory.CreationTimeUtc < threshold)
+                    .OrderByDescending(static directory => directory.FullName.Length).ToList())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var directory = new DirectoryInfo(path);
                     if ((directory.Attributes & FileAttributes.ReparsePoint) != 0 ||
-                        !IsCandidatePathSafe(Path.Combine(path, "x"), rootPath) ||
+                        !IsCandidatePathSafe(Path.Combine(directory.FullName, "x"), rootPath) ||
                         directory.EnumerateFileSystemInfos().Any())
                     {
                         continue;
